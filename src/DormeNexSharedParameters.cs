@@ -127,9 +127,10 @@ namespace CalreDex
         }
 
         /// <summary>
-        /// Same scan for the six connection round-trip definitions. Unlike HasParameters, it clears
+        /// Same scan for the ten connection round-trip definitions. Unlike HasParameters, it clears
         /// its own fields first, so the result reflects only the current document. It returns true
-        /// only when all six are bound.
+        /// only when the six hash and sequence definitions and the two end connection definitions
+        /// are bound.
         /// </summary>
         internal bool HasConnectionRoundTripParameters(Document revitDoc)
         {
@@ -140,6 +141,10 @@ namespace CalreDex
             }
 
             // so we can reload several times, reset these
+            MemberOpDef = null;
+            ConnLeftDef = null;
+            ConnRightDef = null;
+            ConnVersionDef = null;
             MemOpHashDef = null;
             MemOpSeqDef = null;
             ConnLeftHashDef = null;
@@ -151,7 +156,23 @@ namespace CalreDex
 
             while (it.MoveNext())
             {
-                if (it.Key.Name == "SDS2_MemOp_Hash")
+                if (it.Key.Name == "SDS2_MemOp")
+                {
+                    MemberOpDef = it.Key;
+                }
+                else if (it.Key.Name == "SDS2_ConnLeft")
+                {
+                    ConnLeftDef = it.Key;
+                }
+                else if (it.Key.Name == "SDS2_ConnRight")
+                {
+                    ConnRightDef = it.Key;
+                }
+                else if (it.Key.Name == "SDS2_ConnVersion")
+                {
+                    ConnVersionDef = it.Key;
+                }
+                else if (it.Key.Name == "SDS2_MemOp_Hash")
                 {
                     MemOpHashDef = it.Key;
                 }
@@ -178,10 +199,12 @@ namespace CalreDex
             }
 
             // A partial set counts as absent, so SetupConnectionRoundTripParms will try to add the
-            // missing ones.
+            // missing ones. The two end connection definitions count too, because the export reads
+            // them on every member (GetConnSequence) once this returns true.
             return MemOpHashDef != null && MemOpSeqDef != null &&
                    ConnLeftHashDef != null && ConnLeftSeqDef != null &&
-                   ConnRightHashDef != null && ConnRightSeqDef != null;
+                   ConnRightHashDef != null && ConnRightSeqDef != null &&
+                   ConnLeftDef != null && ConnRightDef != null;
         }
 
         // in the following functions we need to run in "raw API mode", because Revit UI
@@ -526,6 +549,60 @@ namespace CalreDex
                         using (var optionSeq = new ExternalDefinitionCreationOptions("SDS2_ConnRight_Seq", SpecTypeId.Int.Integer) { UserModifiable = false, Visible = false })
                         {
                             definition = assemblyGroup.Definitions.Create(optionSeq) as ExternalDefinition;
+                        }
+                    }
+                    paramBindings.Insert(definition, bindingA, BuiltInParameterGroup.PG_DATA);
+                }
+
+                // the member options and the two end connections, and the version they were made
+                // with, are text
+                if (MemberOpDef == null)
+                {
+                    var definition = assemblyGroup.Definitions.get_Item("SDS2_MemOp") as ExternalDefinition;
+                    if (definition == null)
+                    {
+                        using (var optionText = new ExternalDefinitionCreationOptions("SDS2_MemOp", SpecTypeId.String.Text) { UserModifiable = false, Visible = false })
+                        {
+                            definition = assemblyGroup.Definitions.Create(optionText) as ExternalDefinition;
+                        }
+                    }
+                    paramBindings.Insert(definition, bindingA, BuiltInParameterGroup.PG_DATA);
+                }
+
+                if (ConnLeftDef == null)
+                {
+                    var definition = assemblyGroup.Definitions.get_Item("SDS2_ConnLeft") as ExternalDefinition;
+                    if (definition == null)
+                    {
+                        using (var optionText = new ExternalDefinitionCreationOptions("SDS2_ConnLeft", SpecTypeId.String.Text) { UserModifiable = false, Visible = false })
+                        {
+                            definition = assemblyGroup.Definitions.Create(optionText) as ExternalDefinition;
+                        }
+                    }
+                    paramBindings.Insert(definition, bindingA, BuiltInParameterGroup.PG_DATA);
+                }
+
+                if (ConnRightDef == null)
+                {
+                    var definition = assemblyGroup.Definitions.get_Item("SDS2_ConnRight") as ExternalDefinition;
+                    if (definition == null)
+                    {
+                        using (var optionText = new ExternalDefinitionCreationOptions("SDS2_ConnRight", SpecTypeId.String.Text) { UserModifiable = false, Visible = false })
+                        {
+                            definition = assemblyGroup.Definitions.Create(optionText) as ExternalDefinition;
+                        }
+                    }
+                    paramBindings.Insert(definition, bindingA, BuiltInParameterGroup.PG_DATA);
+                }
+
+                if (ConnVersionDef == null)
+                {
+                    var definition = assemblyGroup.Definitions.get_Item("SDS2_ConnVersion") as ExternalDefinition;
+                    if (definition == null)
+                    {
+                        using (var optionText = new ExternalDefinitionCreationOptions("SDS2_ConnVersion", SpecTypeId.String.Text) { UserModifiable = false, Visible = false })
+                        {
+                            definition = assemblyGroup.Definitions.Create(optionText) as ExternalDefinition;
                         }
                     }
                     paramBindings.Insert(definition, bindingA, BuiltInParameterGroup.PG_DATA);

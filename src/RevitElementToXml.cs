@@ -1,4 +1,4 @@
-using BasenameFamily;
+using static CalreDex.BasenameFamily;
 using Ionic.Zlib;
 using System;
 using System.Collections.Generic;
@@ -525,7 +525,7 @@ namespace CalreDex
                                         hashParam.Set(hashStr);
                                         if (null != seqParam)
                                         {
-                                            seqParam.Set(RevitSentry.CurSequence);
+                                            seqParam.Set((int)RevitSentry.CurSequence);
                                         }
                                         subTrans.Commit();
                                     }
@@ -581,7 +581,7 @@ namespace CalreDex
                                         hashParam.Set(hashStr);
                                         if (null != seqParam)
                                         {
-                                            seqParam.Set(RevitSentry.CurSequence);
+                                            seqParam.Set((int)RevitSentry.CurSequence);
                                         }
                                         subTrans.Commit();
                                     }
@@ -658,7 +658,7 @@ namespace CalreDex
                     if (subTrans.Start() == TransactionStatus.Started)
                     {
                         hashParam.Set(genHash);
-                        seqParam.Set(RevitSentry.CurSequence);
+                        seqParam.Set((int)RevitSentry.CurSequence);
                         subTrans.Commit();
                     }
                 }
@@ -717,7 +717,7 @@ namespace CalreDex
                     if (subTrans.Start() == TransactionStatus.Started)
                     {
                         hashParam.Set(genHash);
-                        seqParam.Set(RevitSentry.CurSequence);
+                        seqParam.Set((int)RevitSentry.CurSequence);
                         subTrans.Commit();
                     }
                 }

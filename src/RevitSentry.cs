@@ -322,7 +322,7 @@ namespace CalreDex
                                 p = revitElem.get_Parameter(ddSharedParms.MemOpSeqDef);
                                 if (p != null)
                                 {
-                                    p.Set(String.Empty);
+                                    p.Set(0);
                                 }
                                 p = revitElem.get_Parameter(ddSharedParms.ConnLeftHashDef);
                                 if (p != null)
@@ -332,7 +332,7 @@ namespace CalreDex
                                 p = revitElem.get_Parameter(ddSharedParms.ConnLeftSeqDef);
                                 if (p != null)
                                 {
-                                    p.Set(String.Empty);
+                                    p.Set(0);
                                 }
                                 p = revitElem.get_Parameter(ddSharedParms.ConnRightHashDef);
                                 if (p != null)
@@ -342,7 +342,7 @@ namespace CalreDex
                                 p = revitElem.get_Parameter(ddSharedParms.ConnRightSeqDef);
                                 if (p != null)
                                 {
-                                    p.Set(String.Empty);
+                                    p.Set(0);
                                 }
                             }
                         }
@@ -497,7 +497,7 @@ namespace CalreDex
                                     sequence
                                         textNode */
                                 XmlNode uniqueIdNode = curNode.FirstChild;
-                                if (uniqueIdNode != null && uniqueIdNode.Name == "UniqueID")
+                                if (uniqueIdNode != null && uniqueIdNode.Name == "UniqueId")
                                 {
                                     XmlNode uniqueNode = uniqueIdNode.FirstChild;
                                     XmlNode sdsGuidNode = uniqueIdNode.NextSibling;
@@ -514,10 +514,9 @@ namespace CalreDex
                                             // document is treated as deleted, even if the stored
                                             // flag says otherwise.
                                             bool bIsDeleted = (Boolean.Parse(elemAttrs["deleted"].Value) || revitDoc.GetElement(eid) == null);
-                                            // SortedList.Add throws if this id is already in the
-                                            // map, for example an element that was collected from
+                                            // The stored entry replaces the one collected from
                                             // the model before this merge ran.
-                                            elemMap.Add(eid, new DeleteItem(uniqueNode.Value, sdsNode.Value, bIsDeleted, revitSeq));
+                                            elemMap[eid] = new DeleteItem(uniqueNode.Value, sdsNode.Value, bIsDeleted, revitSeq);
                                         }
                                     }
                                 }
@@ -692,9 +691,9 @@ namespace CalreDex
                         Parameter revitSeqParm = elem.get_Parameter(ddSharedParms.RevitSeqDef);
                         if (revitSeqParm != null)
                         {
-                            // The sequence is written as a uint, which matches how the map stores
-                            // it and how the header compares it.
-                            revitSeqParm.Set(CurSequence);
+                            // REVIT_SEQ is an Integer parameter: a uint would bind to Set(double),
+                            // which stores nothing there, so the sequence is cast to int.
+                            revitSeqParm.Set((int)CurSequence);
                         }
                     }
                 }

@@ -55,7 +55,7 @@ internal class ColumnLevelAndOffset : ImportAtom
                 level_changed = true;
                 // No level is created here, so the description shows the name the new level would
                 // get.
-                new_level = string.Format(RevitRoundtrip.SdsLevel, ((int)Math.Floor(checkLeftPt.Z)).ToString());
+                new_level = string.Format(RevitRoundtrip.SdsLevel, ((int)Math.Floor(checkPt.Z)).ToString());
                 return ElementId.InvalidElementId;
             },
             delegate(Parameter para1, ElementId level_id)
@@ -154,7 +154,7 @@ internal class ColumnLevelAndOffset : ImportAtom
         // less the setback within 0.0001 ft.
         var elev = level.Elevation + offset_para.AsDouble();
         //    Checking the level
-        if (Math.Abs(elev - checkPt.Z - Setback / 12.0) > 0.0001)
+        if (Math.Abs(elev - checkPt.Z + Setback / 12.0) > 0.0001)
         {
             //    First find the correct level
             var pt_dist = checkLeftPt.DistanceTo(checkRightPt) / 2.0;
@@ -187,7 +187,7 @@ internal class ColumnLevelAndOffset : ImportAtom
         //    update the elevation in case it changed during resetting of the level
         elev = level.Elevation + offset_para.AsDouble();
         //    Checking the level offsets
-        if (Math.Abs(elev - checkPt.Z - Setback / 12.0) > 0.0001)
+        if (Math.Abs(elev - checkPt.Z + Setback / 12.0) > 0.0001)
         {
             var new_offset = checkPt.Z - level.Elevation - Setback / 12.0;
             // A read-only offset usually means the end is attached, so the attachment offset is
