@@ -74,7 +74,7 @@ namespace CalreDex
 
         /// <summary>
         /// Shows the form without blocking, owned by the host process's main window so it stays
-        /// above that window.
+        /// above that window; with no main window handle (Mono reports none) it has no owner.
         /// </summary>
         public void ShowModeless()
         {
@@ -83,7 +83,7 @@ namespace CalreDex
 
             IntPtr h = p.MainWindowHandle;
             WindowHandle hwnd = new WindowHandle(h);
-            Show(hwnd);
+            Show(h == IntPtr.Zero ? null : hwnd);
         }
     }
 }

@@ -125,7 +125,7 @@ namespace CalreDex.Tests
                     continue;
                 }
 
-                foreach (var form in forms.Reverse())
+                foreach (var form in Enumerable.Reverse(forms))
                 {
                     bool done = false;
                     try

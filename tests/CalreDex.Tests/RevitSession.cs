@@ -18,7 +18,7 @@ namespace CalreDex.Tests
         internal readonly string WorkDir;
         internal readonly Result StartResult;
 
-        internal RevitSession(string version = "2022")
+        internal RevitSession(string version = "2022", params string[] otherAddIns)
         {
             Dialogs.Reset();
             WorkDir = Path.Combine(Path.GetTempPath(), "calredex-" + Guid.NewGuid().ToString("N"));
@@ -27,6 +27,10 @@ namespace CalreDex.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(WorkDir, "config"));
             Host = new Host(version);
             StartResult = Host.Load(Path.Combine(OutDir, "CalreDex.addin"));
+            foreach (string manifest in otherAddIns)
+            {
+                Host.Load(Path.Combine(OutDir, manifest));
+            }
         }
 
         internal Document Document => Host.ActiveDocument;
