@@ -391,10 +391,6 @@ namespace Autodesk.Revit.UI
     // Shown as a WinForms message box; the button pressed is mapped back to a TaskDialogResult.
     public class TaskDialog
     {
-        // stand-in only: when set, it answers every task dialog instead of a message box (for
-        // tests and runs without a user).
-        public static Func<TaskDialog, TaskDialogResult> StandInResponder { get; set; }
-
         public TaskDialog(string title)
         {
             Title = title;
@@ -427,10 +423,6 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogResult Show()
         {
-            if (StandInResponder != null)
-            {
-                return StandInResponder(this);
-            }
             TaskDialogCommonButtons b = CommonButtons;
             bool has(TaskDialogCommonButtons x) => (b & x) != 0;
             MessageBoxButtons buttons;

@@ -146,9 +146,7 @@ namespace RevitHost
         // stand-in's own record of the tabs an add-in created.
         private static IEnumerable<RibbonPanel> Panels(UIControlledApplication application)
         {
-            FieldInfo tabsField = typeof(UIControlledApplication).GetField("m_tabs", BindingFlags.Instance | BindingFlags.NonPublic);
-            Dictionary<string, List<RibbonPanel>> tabs = (Dictionary<string, List<RibbonPanel>>)tabsField.GetValue(application);
-            return tabs.Keys.ToList().SelectMany(application.GetRibbonPanels);
+            return application.m_tabs.Keys.ToList().SelectMany(application.GetRibbonPanels);
         }
 
         private PushButton Button(string buttonName)
