@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -84,7 +85,11 @@ namespace CalreDex.Tests
 
         internal static string Describe(Form f)
         {
-            return f.Text + ": " + string.Join(" | ", AllControls(f).Where(c => !(c is Button) && !string.IsNullOrEmpty(c.Text)).Select(c => c.Text));
+            // Mono's message box draws its text itself, so its text is read from the form's fields.
+            var texts = AllControls(f).Where(c => !(c is Button)).Select(c => c.Text)
+                .Concat(f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(field => field.FieldType == typeof(string)).Select(field => (string)field.GetValue(f)));
+            return f.Text + ": " + string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t)));
         }
 
         internal static IEnumerable<Control> AllControls(Control c)
