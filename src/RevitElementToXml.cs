@@ -803,14 +803,14 @@ namespace CalreDex
                 bool connRightRose = connRightSeq > RevitSentry.Sds2HeaderParms.m_revitSequence;
                 // Unchanged members are omitted unless useUnmodified is set; then they are sent as
                 // "unmodified" and, except for line types, both connection ends are treated as
-                // changed so the full connection design goes out.
+                // changed so the full connection design goes out when it is included.
                 if (memberState == DDChangeState.None && !connLeftRose && !connRightRose)
                 {
                     if (!useUnmodified)
                         continue;
                     // overload meaing to force synching instead of omitting into the payload
                     memberState = DDChangeState.Unmodified;
-                    connLeftRose = connRightRose = !isLineType;
+                    connLeftRose = connRightRose = !isLineType && includeConnDesign;
                 }
 
                 adjustedCount++;

@@ -141,7 +141,13 @@ namespace CalreDex.Tests
                             done = answer(form);
                             if (done)
                             {
-                                lock (s_answers) s_seen.Add(text);
+                                // dequeued on the form's thread, before the command goes on, so
+                                // Pending is 0 as soon as the command returns
+                                lock (s_answers)
+                                {
+                                    s_seen.Add(text);
+                                    s_answers.Dequeue();
+                                }
                             }
                         }));
                     }
@@ -152,7 +158,6 @@ namespace CalreDex.Tests
                     if (done)
                     {
                         answered.Add(form);
-                        lock (s_answers) s_answers.Dequeue();
                         break;
                     }
                 }
