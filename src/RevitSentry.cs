@@ -516,7 +516,9 @@ namespace CalreDex
                                             bool bIsDeleted = (Boolean.Parse(elemAttrs["deleted"].Value) || revitDoc.GetElement(eid) == null);
                                             // The stored entry replaces the one collected from
                                             // the model before this merge ran.
-                                            elemMap[eid] = new DeleteItem(uniqueNode.Value, sdsNode.Value, bIsDeleted, revitSeq);
+                                            // A member with no SDS2 id yet is saved as an empty
+                                            // SdsId, which has no text node.
+                                            elemMap[eid] = new DeleteItem(uniqueNode.Value, sdsNode == null ? String.Empty : sdsNode.Value, bIsDeleted, revitSeq);
                                         }
                                     }
                                 }
@@ -984,9 +986,10 @@ namespace CalreDex
             }
 
             /// <summary>
-            /// Finds the first snapshot whose name matches. Forward (redo) makes that snapshot
-            /// current; backward (undo) makes the one before it current. If no name matches, the
-            /// current index stays as it is.
+            /// Finds the first snapshot whose name matches, from the current one on for undo and
+            /// from the one after it for redo, since every export names its snapshot alike. Forward
+            /// (redo) makes that snapshot current; backward (undo) makes the one before it current.
+            /// If no name matches, the current index stays as it is.
             /// </summary>
             public void SetTransEntry(string TransName, bool forward, out bool isEmpty)
             {
@@ -1001,7 +1004,7 @@ namespace CalreDex
                 int idx = 0;
                 foreach (Sds2TransData data in transDataList)
                 {
-                    if (data.transName == TransName)
+                    if (idx >= (forward ? curDataIdx + 1 : curDataIdx) && data.transName == TransName)
                     {
                         curDataIdx = idx;
                         if (forward != true)
@@ -1843,10 +1846,7 @@ namespace CalreDex
                         }
                     }
 
-                    // After Save As, the entry is re-keyed by the new path name.
-                    Sds2DocData sds2 = s_Sds2DocParms[uniqueId];
-                    s_Sds2DocParms.Remove(uniqueId);
-                    s_Sds2DocParms.Add(args.PathName, sds2);
+                    // The entry stays under the project's unique id, which Save As does not change.
                 }
             }
             catch (Exception e)
