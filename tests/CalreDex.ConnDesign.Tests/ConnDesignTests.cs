@@ -10,6 +10,8 @@ using Autodesk.Revit.UI;
 using DormeNex;
 using Xunit;
 
+using static CalreDex.Tests.Steps;
+
 namespace CalreDex.Tests
 {
     /// <summary>
@@ -23,37 +25,6 @@ namespace CalreDex.Tests
         private const string Fab1 = "fab.one=1\n";
         private const string Job1 = "design.design_mthd=3\njob.one=1\n";
 
-        // Exports into the scratch folder; the first export of a session asks for the family file.
-        private static XmlDocument Export(RevitSession s, string file, string button = "ExportAllToSDS2", bool askFamilies = false)
-        {
-            Dialogs.Reset();
-            if (askFamilies)
-            {
-                Dialogs.Answer(f =>
-                {
-                    if (!(f is BaseTypeSelect))
-                    {
-                        return false;
-                    }
-                    Button location = Dialogs.AllControls(f).OfType<Button>().First(b => b.Text == RevitRoundtrip.FamilyLocation_ && b.Enabled);
-                    f.BeginInvoke((Action)(() =>
-                    {
-                        location.PerformClick();
-                        Dialogs.Click(f, RevitRoundtrip.Export);
-                    }));
-                    return true;
-                });
-                Dialogs.ChooseFile(s.PathOf("Families/W-Wide Flange.rfa"));
-            }
-            Dialogs.ChooseFile(s.PathOf(file));
-            Assert.Equal(Result.Succeeded, s.Host.Click(button));
-            Assert.Equal(0, Dialogs.Pending);
-            return TransferFiles.ReadExport(s.PathOf(file));
-        }
-
-        // The detailing program's answer with connection design: fileVersion 4, the Fab setup (with
-        // its own sequence) and the Job setup as Base64 UTF-8, a material file and a grade, and per
-        // member its ConnDesign; connection(part, uniqueId) gives the text of a part or null.
         private static XmlDocument FromDetailer(XmlDocument export, uint sequence, string fab, uint fabSequence, string job,
             Func<string, string, string> connection, string version = "2022.10")
         {
@@ -145,7 +116,7 @@ namespace CalreDex.Tests
         private static XmlDocument OpenDesignedProject(RevitSession s, Func<string, string, string> connection)
         {
             s.Open();
-            XmlDocument first = Export(s, "first.xml", askFamilies: true);
+            XmlDocument first = Export(s, "ExportAllToSDS2", "first.xml", true);
             Assert.Equal(Result.Succeeded, Import(s, FromDetailer(first, 5, Fab1, 5, Job1, connection), "back.xml", null, "Yes"));
             return first;
         }
@@ -192,7 +163,7 @@ namespace CalreDex.Tests
                     t.Commit();
                 }
 
-                XmlElement root = Export(s, "second.xml").DocumentElement;
+                XmlElement root = Export(s, "ExportAllToSDS2", "second.xml").DocumentElement;
                 Assert.Equal("4", root.GetAttribute("fileVersion"));
                 Assert.Equal("2022.10", root["SDS2"].GetAttribute("version"));
                 Assert.Equal("2022.10.0", root["SDS2"].GetAttribute("data_version"));
@@ -251,7 +222,7 @@ namespace CalreDex.Tests
                 // the next round changes one end; its Fab setup is of the round already imported
                 // (sequence 5), its Job setup new
                 var changes = new List<string>();
-                XmlDocument next = FromDetailer(Export(s, "second.xml"), 6, "fab.two=2\n", 5, "design.design_mthd=3\njob.two=2\n",
+                XmlDocument next = FromDetailer(Export(s, "ExportAllToSDS2", "second.xml"), 6, "fab.two=2\n", 5, "design.design_mthd=3\njob.two=2\n",
                     (part, id) => part + " " + id + (id == Beam1016 && part == "ConnectionLeft" ? " redesigned" : ""));
                 Assert.Equal(Result.Succeeded, Import(s, next, "back2.xml", changes));
                 Assert.Equal(new[] { RevitRoundtrip.Modifying, RevitRoundtrip.ElemConnDesignLeftChanged }, new[] { changes[0], changes[2] });
@@ -291,7 +262,7 @@ namespace CalreDex.Tests
 
                 // ends that came from the detailing program are not sent back; the designer then
                 // changes 1017's right end, and the next export sends that end alone
-                XmlDocument export = Export(s, "second.xml", "ExportAllModifiedToSDS2");
+                XmlDocument export = Export(s, "ExportAllModifiedToSDS2", "second.xml");
                 Assert.Null(Sent(export, Beam1016));
                 Assert.Null(Sent(export, Beam1017));
                 var designs = new RoundTripConnection(s.Document);
@@ -301,7 +272,7 @@ namespace CalreDex.Tests
                     designs.SetConnectionFor(Member(s, Beam1017), 1, "designed right");
                     t.Commit();
                 }
-                export = Export(s, "third.xml", "ExportAllModifiedToSDS2");
+                export = Export(s, "ExportAllModifiedToSDS2", "third.xml");
                 Assert.Null(Sent(export, Beam1016));
                 XmlElement connDesign = Sent(export, Beam1017)["ConnDesign"];
                 Assert.Null(connDesign["ConnectionLeft"]);
@@ -316,7 +287,7 @@ namespace CalreDex.Tests
             using (var s = new RevitSession("2022", "DormeNex.addin"))
             {
                 s.Open();
-                XmlDocument first = Export(s, "first.xml", askFamilies: true);
+                XmlDocument first = Export(s, "ExportAllToSDS2", "first.xml", true);
                 Func<string, string, string> all = (part, id) => part + " " + id;
 
                 // a design method the designer lacks: Cancel stops the import

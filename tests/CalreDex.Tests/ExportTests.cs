@@ -9,6 +9,8 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Xunit;
 
+using static CalreDex.Tests.Steps;
+
 namespace CalreDex.Tests
 {
     /// <summary>
@@ -17,58 +19,6 @@ namespace CalreDex.Tests
     /// </summary>
     public class ExportTests
     {
-        internal const string ExportButtonText = "Export Structural to SDS/2...";
-
-        internal static Button FindButton(Form f, string text)
-        {
-            return Dialogs.AllControls(f).OfType<Button>().FirstOrDefault(b => b.Text == text && b.Enabled && b.Visible);
-        }
-
-        /// <summary>
-        /// The export's family check: picks the family file of the first row (the sample's other
-        /// family file sits in the same folder, so its row fills too) and presses Export. The
-        /// clicks are posted, as the file dialog they open is modal.
-        /// </summary>
-        internal static void AnswerFamilyCheck(RevitSession s)
-        {
-            Dialogs.Answer(f =>
-            {
-                if (!(f is BaseTypeSelect))
-                {
-                    return false;
-                }
-                Button location = FindButton(f, "Family File Location");
-                Button export = FindButton(f, ExportButtonText);
-                f.BeginInvoke((Action)(() => { location.PerformClick(); export.PerformClick(); }));
-                return true;
-            });
-            Dialogs.ChooseFile(s.PathOf("Families/W-Wide Flange.rfa"));
-        }
-
-        internal static XmlDocument Export(RevitSession s, string button, string fileName, bool familyCheck = false)
-        {
-            if (familyCheck)
-            {
-                AnswerFamilyCheck(s);
-            }
-            string path = s.PathOf(fileName);
-            Dialogs.ChooseFile(path);
-            Assert.Equal(Result.Succeeded, s.Host.Click(button));
-            Assert.Equal(0, Dialogs.Pending);
-            return TransferFiles.ReadExport(path);
-        }
-
-        // The detailing program takes the export in and sends it back; the import acknowledges it.
-        internal static void Acknowledge(RevitSession s, XmlDocument export, uint sds2Sequence = 1, string job = "J1")
-        {
-            string path = s.PathOf("back" + sds2Sequence + ".xml");
-            TransferFiles.TurnRound(export, sds2Sequence, job).Save(path);
-            Dialogs.ChooseFile(path);
-            Dialogs.Press("Yes"); // link the project to the job
-            Assert.Equal(Result.Succeeded, s.Host.Click("ImportAllToSDS2"));
-            Assert.Equal(0, Dialogs.Pending);
-        }
-
         // The export finds nothing to send: it says so, writes nothing and keeps the sequence.
         private static void AssertCurrent(RevitSession s, string button)
         {
@@ -223,7 +173,7 @@ namespace CalreDex.Tests
                 Assert.All(export.SelectNodes("/RevitIntegration/Model/Element/SDS2_GUID").Cast<XmlElement>(), g => Assert.Equal(string.Empty, g.InnerText));
 
                 // the new job takes the project
-                Acknowledge(s, export, 1, "J2");
+                Acknowledge(s, export, 1, job: "J2");
                 Assert.Equal("J2", RevitSentry.Sds2HeaderParms.m_job);
             }
         }

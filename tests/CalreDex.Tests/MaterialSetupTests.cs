@@ -50,7 +50,7 @@ namespace CalreDex.Tests
                 Assert.Equal("Wide Flange", RevitSentry.BasenameFamilyMap.GetBaseMaterialName(s.Document, columnType).baseItem.Name);
 
                 // the export's family check shows the choice, and the export writes it
-                XmlDocument export = ExportTests.Export(s, "ExportAllToSDS2", "all.xml", familyCheck: true);
+                XmlDocument export = Steps.Export(s, "ExportAllToSDS2", "all.xml", familyCheck: true);
                 XmlElement beam = export.SelectNodes("/RevitIntegration/Model/Element").Cast<XmlElement>()
                     .Single(e => e["UniqueID"].InnerText == ExportTests.Uid(s, 1016));
                 Assert.Equal("Welded Wide Flange", beam.SelectSingleNode("Member/SectionSize/Type").InnerText);

@@ -7,6 +7,8 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Xunit;
 
+using static CalreDex.Tests.Steps;
+
 namespace CalreDex.Tests
 {
     /// <summary>
@@ -18,70 +20,12 @@ namespace CalreDex.Tests
         private const string Beam1016 = "711e6e4d-678e-4946-991f-92b96c27b863-000003f8";
         private const string Beam1017 = "58bf16f7-097e-4c06-bddc-933820e1c367-000003f9";
 
-        // Exports into the scratch folder. The first export of a session asks for the family files,
-        // which are in the sample's Families folder.
-        private static XmlDocument Export(RevitSession s, string file, string button = "ExportAllModifiedToSDS2", bool askFamilies = false)
-        {
-            Dialogs.Reset();
-            if (askFamilies)
-            {
-                Dialogs.Answer(f =>
-                {
-                    if (!(f is BaseTypeSelect))
-                    {
-                        return false;
-                    }
-                    Button location = Dialogs.AllControls(f).OfType<Button>().First(b => b.Text == RevitRoundtrip.FamilyLocation_ && b.Enabled);
-                    f.BeginInvoke((Action)(() =>
-                    {
-                        location.PerformClick();
-                        Dialogs.Click(f, RevitRoundtrip.Export);
-                    }));
-                    return true;
-                });
-                Dialogs.ChooseFile(s.PathOf("Families/W-Wide Flange.rfa"));
-            }
-            // the save dialog, or the message that there is nothing to send (the test then fails
-            // on the result rather than waiting)
-            Dialogs.Answer(f =>
-            {
-                ComboBox name = Dialogs.AllControls(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                if (name == null)
-                {
-                    return Dialogs.Click(f, "OK");
-                }
-                name.Text = s.PathOf(file);
-                return Dialogs.Click(f, "Save");
-            });
-            Assert.Equal(Result.Succeeded, s.Host.Click(button));
-            Assert.Equal(0, Dialogs.Pending);
-            return TransferFiles.ReadExport(s.PathOf(file));
-        }
-
-        // The detailing program's answer to an export, read in by the import command.
-        private static void Import(RevitSession s, XmlDocument export, uint sds2Sequence, string file, bool linkJob = false)
-        {
-            TransferFiles.TurnRound(export, sds2Sequence).Save(s.PathOf(file));
-            Dialogs.Reset();
-            Dialogs.ChooseFile(s.PathOf(file));
-            if (linkJob)
-            {
-                // the project is not linked to a job yet: link it to the file's
-                Dialogs.Press("Yes");
-            }
-            // closes a message such as "the document is current", which means the file was not taken in
-            Dialogs.Press("OK");
-            Assert.Equal(Result.Succeeded, s.Host.Click("ImportAllToSDS2"));
-            Assert.Equal(1, Dialogs.Pending);
-            Dialogs.Reset();
-        }
-
         // The sample after one export, its acknowledgment (SDS2 sequence 5, Revit sequence 1) and a
         // save, opened again: a project that carries the add-in's parameters.
         private static void OpenTrackedProject(RevitSession s)
         {
             s.Open();
-            Import(s, Export(s, "first.xml", "ExportAllToSDS2", true), 5, "first-back.xml", true);
+            Acknowledge(s, Export(s, "ExportAllToSDS2", "first.xml", true), 5);
             s.Host.Save();
             Reopen(s);
         }
@@ -152,7 +96,7 @@ namespace CalreDex.Tests
                 string guid1017 = s.Document.GetElement(new ElementId(1017)).LookupParameter("SDS2_GUID").AsString();
 
                 s.Host.Delete(1017);
-                XmlDocument second = Export(s, "second.xml");
+                XmlDocument second = Export(s, "ExportAllModifiedToSDS2", "second.xml");
                 Assert.Equal("deleted", Sent(second, Beam1017).GetAttribute("state"));
                 Assert.Equal(guid1017, Sent(second, Beam1017)["SDS2_GUID"].InnerText);
                 Assert.Equal("2", Sent(second, Beam1017)["Sequence"].InnerText);
@@ -161,7 +105,7 @@ namespace CalreDex.Tests
                 s.Host.Delete(1016);
                 s.Host.Save();
                 Reopen(s);
-                XmlDocument third = Export(s, "third.xml");
+                XmlDocument third = Export(s, "ExportAllModifiedToSDS2", "third.xml");
                 Assert.Equal("3", RevitSequence(third));
                 Assert.Equal("deleted", Sent(third, Beam1016).GetAttribute("state"));
                 Assert.Equal(guid1016, Sent(third, Beam1016)["SDS2_GUID"].InnerText);
@@ -180,7 +124,7 @@ namespace CalreDex.Tests
                 FamilyInstance beam = AddBeam(s.Document);
                 Assert.Equal(2, beam.LookupParameter("REVIT_SEQ").AsInteger());
 
-                XmlDocument second = Export(s, "second.xml");
+                XmlDocument second = Export(s, "ExportAllModifiedToSDS2", "second.xml");
                 Assert.Equal("added", Sent(second, beam.UniqueId).GetAttribute("state"));
                 Assert.Equal("2", Sent(second, beam.UniqueId)["Sequence"].InnerText);
 
@@ -196,16 +140,16 @@ namespace CalreDex.Tests
             {
                 OpenTrackedProject(s);
                 s.Host.Delete(1016);
-                Assert.Equal("2", RevitSequence(Export(s, "second.xml")));
+                Assert.Equal("2", RevitSequence(Export(s, "ExportAllModifiedToSDS2", "second.xml")));
                 s.Host.Undo();
-                Assert.Equal("2", RevitSequence(Export(s, "again.xml")));
+                Assert.Equal("2", RevitSequence(Export(s, "ExportAllModifiedToSDS2", "again.xml")));
 
                 s.Host.Undo();
                 s.Host.Redo();
-                Assert.Equal("3", RevitSequence(Export(s, "third.xml")));
+                Assert.Equal("3", RevitSequence(Export(s, "ExportAllModifiedToSDS2", "third.xml")));
                 // the second export of the session, named as the first
                 s.Host.Undo();
-                Assert.Equal("3", RevitSequence(Export(s, "third-again.xml")));
+                Assert.Equal("3", RevitSequence(Export(s, "ExportAllModifiedToSDS2", "third-again.xml")));
             }
         }
 
@@ -216,12 +160,12 @@ namespace CalreDex.Tests
             {
                 OpenTrackedProject(s);
                 s.Host.Delete(1016);
-                Assert.Equal("2", RevitSequence(Export(s, "second.xml")));
+                Assert.Equal("2", RevitSequence(Export(s, "ExportAllModifiedToSDS2", "second.xml")));
 
                 // closed without saving: the file still holds sequence 2 and member 1016
                 Reopen(s);
                 s.Host.Delete(1017);
-                XmlDocument again = Export(s, "again.xml");
+                XmlDocument again = Export(s, "ExportAllModifiedToSDS2", "again.xml");
                 Assert.Equal("2", RevitSequence(again));
                 Assert.Null(Sent(again, Beam1016));
                 Assert.Equal("deleted", Sent(again, Beam1017).GetAttribute("state"));
@@ -237,15 +181,15 @@ namespace CalreDex.Tests
                 s.Host.Delete(1016);
                 // the new member gets its SDS2 id from the import, so that takes the file in
                 AddBeam(s.Document);
-                XmlDocument second = Export(s, "second.xml");
+                XmlDocument second = Export(s, "ExportAllModifiedToSDS2", "second.xml");
                 // after that export: one member known to the detailing program, one never sent
                 s.Host.Delete(1017);
                 FamilyInstance beam = AddBeam(s.Document);
                 string beamId = beam.UniqueId;
                 s.Host.Delete(beam.Id.IntegerValue);
 
-                Import(s, second, 6, "second-back.xml");
-                XmlDocument third = Export(s, "third.xml");
+                Acknowledge(s, second, 6, linkJob: false);
+                XmlDocument third = Export(s, "ExportAllModifiedToSDS2", "third.xml");
                 Assert.Null(Sent(third, Beam1016));
                 Assert.Null(Sent(third, beamId));
                 Assert.Equal("deleted", Sent(third, Beam1017).GetAttribute("state"));
@@ -285,7 +229,7 @@ namespace CalreDex.Tests
                 OpenTrackedProject(s);
                 s.Host.SaveAs(s.PathOf("Copy.rvt"));
                 s.Host.Delete(1016);
-                XmlDocument second = Export(s, "second.xml");
+                XmlDocument second = Export(s, "ExportAllModifiedToSDS2", "second.xml");
                 Assert.Equal("2", RevitSequence(second));
                 Assert.Equal("deleted", Sent(second, Beam1016).GetAttribute("state"));
             }
