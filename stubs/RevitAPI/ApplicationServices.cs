@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Xml;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
@@ -17,10 +16,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal Document m_activeDocument;
         private int m_untitled;
 
-        // stand-in only: Revit creates the Application itself; the host makes one here, normally
-        // with version "2022".
-        public Application() : this("2022") { }
-
         // stand-in only: an Application reporting another version number (for tests).
         public Application(string versionNumber)
         {
@@ -31,16 +26,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; }
 
         public string VersionName => "Autodesk Revit " + VersionNumber;
-
-        public string SubVersionNumber => VersionNumber;
-
-        public string VersionBuild => "StandIn";
-
-        public string Username => Environment.UserName;
-
-        public double ShortCurveTolerance => Line.ShortCurveTolerance;
-
-        public bool IsValidObject => true;
 
         public Autodesk.Revit.Creation.Application Create { get; }
 
@@ -99,15 +84,6 @@ namespace Autodesk.Revit.ApplicationServices
             DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(doc));
             return doc;
         }
-
-        public Document NewProjectDocument(UnitSystem unitSystem)
-        {
-            Document doc = NewProjectDocument(string.Empty);
-            doc.m_units = new Units(unitSystem);
-            return doc;
-        }
-
-        public Document OpenDocumentFile(string fileName) => OpenDocument(fileName, false);
 
         // Opened in the user interface, the document gets an active view and becomes the active
         // document before DocumentOpened is raised.
@@ -210,8 +186,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void RaiseDocumentClosed(int documentId) => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(documentId, RevitAPIEventStatus.Succeeded));
 
-        internal void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc));
-
         internal void RaiseDocumentCreated(Document doc) => DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(doc));
     }
 
@@ -228,27 +202,11 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionNumber => m_app.VersionNumber;
 
-        public string VersionName => m_app.VersionName;
-
-        public string VersionBuild => m_app.VersionBuild;
-
-        public string SharedParametersFilename
-        {
-            get { return m_app.SharedParametersFilename; }
-            set { m_app.SharedParametersFilename = value; }
-        }
-
-        public Autodesk.Revit.Creation.Application Create => m_app.Create;
-
-        public bool IsValidObject => true;
-
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add { m_app.DocumentOpened += value; } remove { m_app.DocumentOpened -= value; } }
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated { add { m_app.DocumentCreated += value; } remove { m_app.DocumentCreated -= value; } }
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add { m_app.DocumentChanged += value; } remove { m_app.DocumentChanged -= value; } }
         public event EventHandler<DocumentSavingEventArgs> DocumentSaving { add { m_app.DocumentSaving += value; } remove { m_app.DocumentSaving -= value; } }
-        public event EventHandler<DocumentSavedEventArgs> DocumentSaved { add { m_app.DocumentSaved += value; } remove { m_app.DocumentSaved -= value; } }
         public event EventHandler<DocumentSavingAsEventArgs> DocumentSavingAs { add { m_app.DocumentSavingAs += value; } remove { m_app.DocumentSavingAs -= value; } }
-        public event EventHandler<DocumentSavedAsEventArgs> DocumentSavedAs { add { m_app.DocumentSavedAs += value; } remove { m_app.DocumentSavedAs -= value; } }
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add { m_app.DocumentClosing += value; } remove { m_app.DocumentClosing -= value; } }
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed { add { m_app.DocumentClosed += value; } remove { m_app.DocumentClosed -= value; } }
     }
@@ -260,10 +218,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Document> m_items = new List<Document>();
 
-        public int Size => m_items.Count;
-
-        public bool IsEmpty => m_items.Count == 0;
-
         public bool Insert(Document item)
         {
             if (m_items.Contains(item))
@@ -273,8 +227,6 @@ namespace Autodesk.Revit.DB
             m_items.Add(item);
             return true;
         }
-
-        public bool Contains(Document item) => m_items.Contains(item);
 
         public IEnumerator GetEnumerator() => m_items.GetEnumerator();
     }

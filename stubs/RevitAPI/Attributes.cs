@@ -5,14 +5,6 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode
     {
-        Automatic = 0,
-        Manual = 1,
-        ReadOnly = 2,
-    }
-
-    public enum RegenerationOption
-    {
-        Automatic = 0,
         Manual = 1,
     }
 
@@ -21,25 +13,5 @@ namespace Autodesk.Revit.Attributes
     {
         public TransactionAttribute(TransactionMode mode) { Mode = mode; }
         public TransactionMode Mode { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public class RegenerationAttribute : Attribute
-    {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public class JournalingAttribute : Attribute
-    {
-        public JournalingAttribute(JournalingMode mode) { Mode = mode; }
-        public JournalingMode Mode { get; }
-    }
-
-    public enum JournalingMode
-    {
-        UsingCommandData = 0,
-        NoCommandData = 1,
     }
 }

@@ -67,12 +67,6 @@ namespace Autodesk.Revit.Creation
             return inst;
         }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
-        {
-            Level lowest = m_doc.ElementsOf<Level>().OrderBy(l => l.Elevation).FirstOrDefault();
-            return NewFamilyInstance(location, symbol, lowest, structuralType);
-        }
-
         private FamilyInstance NewInstance(FamilySymbol symbol, StructuralType structuralType)
         {
             if (symbol == null)
@@ -119,14 +113,6 @@ namespace Autodesk.Revit.Creation
 
         public CategorySet NewCategorySet() => new CategorySet();
 
-        public InstanceBinding NewInstanceBinding() => new InstanceBinding();
-
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
-
-        public TypeBinding NewTypeBinding() => new TypeBinding();
-
-        public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
-
-        public ElementSet NewElementSet() => new ElementSet();
     }
 }

@@ -1,19 +1,15 @@
 // Stand-in of the Revit 2022 API (Autodesk.Revit.*) for running the add-in without Revit.
-using System;
 
 namespace Autodesk.Revit.Exceptions
 {
     // Revit's exception hierarchy: ApplicationException derives from System.Exception directly.
     public class ApplicationException : System.Exception
     {
-        public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
-        public ApplicationException(string message, System.Exception inner) : base(message, inner) { }
     }
 
     public class ArgumentException : ApplicationException
     {
-        public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
         public ArgumentException(string message, string paramName) : base(message) { ParamName = paramName; }
         public string ParamName { get; }
@@ -36,7 +32,6 @@ namespace Autodesk.Revit.Exceptions
 
     public class InvalidOperationException : ApplicationException
     {
-        public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
     }
 
@@ -44,11 +39,6 @@ namespace Autodesk.Revit.Exceptions
     {
         public ModificationOutsideTransactionException()
             : base("Attempt to modify the model outside of transaction.") { }
-    }
-
-    public class ModificationForbiddenException : InvalidOperationException
-    {
-        public ModificationForbiddenException(string message) : base(message) { }
     }
 
     public class InvalidObjectException : InvalidOperationException

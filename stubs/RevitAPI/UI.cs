@@ -23,10 +23,6 @@ namespace Autodesk.Revit.UI
         Yes = 6,
         No = 7,
         Close = 8,
-        CommandLink1 = 1001,
-        CommandLink2 = 1002,
-        CommandLink3 = 1003,
-        CommandLink4 = 1004,
     }
 
     [Flags]
@@ -38,7 +34,6 @@ namespace Autodesk.Revit.UI
         No = 4,
         Cancel = 8,
         Retry = 16,
-        Close = 32,
     }
 
     public interface IExternalApplication
@@ -70,8 +65,6 @@ namespace Autodesk.Revit.UI
         public UIApplication Application { get; set; }
 
         public IDictionary<string, string> JournalData { get; set; }
-
-        public Autodesk.Revit.DB.View View => Application.ActiveUIDocument?.Document.ActiveView;
     }
 
     public class UIApplication
@@ -84,8 +77,6 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
 
         public UIDocument ActiveUIDocument => Application.m_activeDocument != null ? new UIDocument(Application.m_activeDocument) : null;
-
-        public bool IsValidObject => true;
 
         // Opens a project in the user interface: it gets an active view and becomes the active document.
         public UIDocument OpenAndActivateDocument(string fileName)
@@ -118,13 +109,7 @@ namespace Autodesk.Revit.UI
 
         public Autodesk.Revit.UI.Selection.Selection Selection => new Autodesk.Revit.UI.Selection.Selection(Document);
 
-        public Autodesk.Revit.DB.View ActiveView => Document.ActiveView;
-
-        public bool IsValidObject => true;
-
         public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
-
-        public void ShowElements(Element element) => ShowElements(element.Id);
 
         public void ShowElements(ICollection<ElementId> elementIds)
         {
@@ -134,8 +119,6 @@ namespace Autodesk.Revit.UI
             }
             Document.m_shownElements = elementIds.ToList();
         }
-
-        public void RefreshActiveView() { }
     }
 
     public class UIControlledApplication
@@ -154,8 +137,6 @@ namespace Autodesk.Revit.UI
 
         public AddInId ActiveAddInId { get; }
 
-        public bool IsValidObject => true;
-
         public void CreateRibbonTab(string tabName)
         {
             if (string.IsNullOrEmpty(tabName))
@@ -168,11 +149,6 @@ namespace Autodesk.Revit.UI
             }
             m_tabs[tabName] = new List<RibbonPanel>();
         }
-
-        // The panel goes on the Add-Ins tab.
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(Tab.AddIns, panelName);
-
-        public RibbonPanel CreateRibbonPanel(Tab tab, string panelName) => AddPanel(tab == Tab.AddIns ? "Add-Ins" : "Analyze", panelName);
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
@@ -199,10 +175,6 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels(Tab.AddIns);
-
-        public List<RibbonPanel> GetRibbonPanels(Tab tab) => m_tabs.TryGetValue(tab == Tab.AddIns ? "Add-Ins" : "Analyze", out List<RibbonPanel> p) ? p.ToList() : new List<RibbonPanel>();
-
         public List<RibbonPanel> GetRibbonPanels(string tabName)
         {
             if (!m_tabs.TryGetValue(tabName, out List<RibbonPanel> panels))
@@ -213,22 +185,10 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum Tab
-    {
-        AddIns = 0,
-        Analyze = 1,
-    }
-
     public enum RibbonItemType
     {
         PushButton = 0,
         PulldownButton = 1,
-        SplitButton = 2,
-        ToggleButton = 3,
-        RadioButtonGroup = 4,
-        ComboBoxMember = 5,
-        ComboBox = 6,
-        TextBox = 7,
     }
 
     public abstract class RibbonItemData
@@ -287,8 +247,6 @@ namespace Autodesk.Revit.UI
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public RibbonItemType ItemType { get; }
     }
 
@@ -336,8 +294,6 @@ namespace Autodesk.Revit.UI
             return button;
         }
 
-        public void AddSeparator() { }
-
         public IList<PushButton> GetItems() => m_items.ToList();
     }
 
@@ -353,8 +309,6 @@ namespace Autodesk.Revit.UI
 
         public string Name { get; set; }
         public string Title { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -383,8 +337,6 @@ namespace Autodesk.Revit.UI
             return item;
         }
 
-        public void AddSeparator() { }
-
         public IList<RibbonItem> GetItems() => m_items.ToList();
     }
 
@@ -399,12 +351,8 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string FooterText { get; set; }
-        public string ExpandedContent { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
-        public bool TitleAutoPrefix { get; set; } = true;
-        public bool AllowCancellation { get; set; } = true;
 
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
@@ -494,6 +442,5 @@ namespace Autodesk.Revit.UI.Events
 {
     public class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
     {
-        public bool IsValidObject => true;
     }
 }

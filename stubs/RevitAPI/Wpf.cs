@@ -1,6 +1,5 @@
 // Stand-in of the Revit 2022 API (Autodesk.Revit.*) for running the add-in without Revit.
 // Mono has no WPF: these are the two WPF types the ribbon images need (PresentationCore's names).
-using System;
 
 namespace System.Windows.Media
 {
@@ -17,17 +16,11 @@ namespace System.Windows.Media.Imaging
 
     public class BitmapImage : BitmapSource
     {
-        public BitmapImage() { }
-
         public BitmapImage(Uri uriSource)
         {
             UriSource = uriSource ?? throw new ArgumentNullException(nameof(uriSource));
         }
 
         public Uri UriSource { get; set; }
-
-        public void BeginInit() { }
-
-        public void EndInit() { }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in of the Revit 2022 API (Autodesk.Revit.*) for running the add-in without Revit.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB.Events;
 
@@ -82,13 +81,7 @@ namespace Autodesk.Revit.DB
 
         public bool IsWorkshared => false;
 
-        public bool IsModified => m_modified;
-
         public bool IsModifiable => m_transaction != null;
-
-        public bool IsReadOnly => false;
-
-        public bool IsValidObject => !m_closed;
 
         public Settings Settings => m_settings;
 
@@ -116,12 +109,6 @@ namespace Autodesk.Revit.DB
         public Family OwnerFamily => m_isFamilyDocument ? m_elements.Values.OfType<Family>().FirstOrDefault() : null;
 
         public Units GetUnits() => m_units.Copy();
-
-        public void SetUnits(Units units)
-        {
-            EnsureModifiable();
-            m_units = units.Copy();
-        }
 
         public ModelPath GetWorksharingCentralModelPath()
         {
@@ -397,15 +384,6 @@ namespace Autodesk.Revit.DB
 
     public class ModelPath
     {
-        internal ModelPath(string path)
-        {
-            CentralServerPath = path;
-        }
-
         public string CentralServerPath { get; }
-
-        public bool ServerPath => false;
-
-        public bool Empty => string.IsNullOrEmpty(CentralServerPath);
     }
 }

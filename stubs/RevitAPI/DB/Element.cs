@@ -22,16 +22,9 @@ namespace Autodesk.Revit.DB
             m_value = (int)id;
         }
 
-        public ElementId(BuiltInParameter id)
-        {
-            m_value = (int)id;
-        }
-
         public int IntegerValue => m_value;
 
         public static ElementId InvalidElementId => new ElementId(-1);
-
-        public int Compare(ElementId id) => m_value.CompareTo(id.m_value);
 
         public int CompareTo(ElementId other) => m_value.CompareTo(other.m_value);
 
@@ -80,8 +73,6 @@ namespace Autodesk.Revit.DB
 
         public Document Document => m_doc;
 
-        public bool IsValidObject => m_doc != null && m_doc.m_elements.TryGetValue(m_id, out Element e) && ReferenceEquals(e, this);
-
         public virtual string Name
         {
             get { return m_name; }
@@ -128,8 +119,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
-
         public ElementId LevelId => GetLevelId();
 
         internal virtual ElementId GetLevelId() => ElementId.InvalidElementId;
@@ -160,11 +149,6 @@ namespace Autodesk.Revit.DB
                 }
             }
             return null;
-        }
-
-        public IList<Parameter> GetParameters(string name)
-        {
-            return AllSpecs().Where(s => !s.Alias && s.Definition.Name == name).Select(s => new Parameter(this, s)).ToList();
         }
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
@@ -261,26 +245,11 @@ namespace Autodesk.Revit.DB
             NoteModified();
         }
 
-        public bool DeleteEntity(Schema schema)
-        {
-            m_doc.EnsureModifiable();
-            bool removed = m_entities.Remove(schema.GUID);
-            if (removed)
-            {
-                NoteModified();
-            }
-            return removed;
-        }
-
-        public IList<Guid> GetEntitySchemaGuids() => m_entities.Keys.ToList();
-
         public static ChangeType GetChangeTypeElementAddition() => new ChangeType(ChangeType.Addition);
 
         public static ChangeType GetChangeTypeElementDeletion() => new ChangeType(ChangeType.Deletion);
 
         public static ChangeType GetChangeTypeAny() => new ChangeType(ChangeType.Modification);
-
-        public static ChangeType GetChangeTypeGeometry() => new ChangeType(ChangeType.Modification);
 
         // The built-in parameters of this kind of element.
         internal virtual IEnumerable<ParamSpec> BuiltInSpecs()
@@ -379,10 +348,6 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; }
 
-        public bool AllowsBoundParameters => true;
-
-        internal BuiltInCategory BuiltIn => (BuiltInCategory)Id.IntegerValue;
-
         internal static string NameOf(BuiltInCategory cat)
         {
             switch (cat)
@@ -414,17 +379,10 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public int Size => m_categories.Count;
-
         public Category get_Item(BuiltInCategory categoryId)
         {
             m_categories.TryGetValue(categoryId, out Category cat);
             return cat;
-        }
-
-        public Category get_Item(string name)
-        {
-            return m_categories.Values.FirstOrDefault(c => c.Name == name);
         }
 
         public IEnumerator GetEnumerator() => m_categories.Values.GetEnumerator();
@@ -446,10 +404,6 @@ namespace Autodesk.Revit.DB
 
         public CategorySet() { }
 
-        public int Size => m_items.Count;
-
-        public bool IsEmpty => m_items.Count == 0;
-
         public bool Insert(Category item)
         {
             if (item == null || Contains(item))
@@ -462,13 +416,7 @@ namespace Autodesk.Revit.DB
 
         public bool Contains(Category item) => item != null && m_items.Any(c => c.Id == item.Id);
 
-        public int Erase(Category item) => m_items.RemoveAll(c => c.Id == item.Id);
-
-        public void Clear() => m_items.Clear();
-
         public IEnumerator GetEnumerator() => m_items.GetEnumerator();
-
-        internal bool ContainsId(int categoryId) => m_items.Any(c => c.Id.IntegerValue == categoryId);
     }
 
     public class ElementSet : IEnumerable
@@ -476,24 +424,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> m_items = new List<Element>();
 
         public ElementSet() { }
-
-        public int Size => m_items.Count;
-
-        public bool IsEmpty => m_items.Count == 0;
-
-        public bool Insert(Element item)
-        {
-            if (item == null || m_items.Contains(item))
-            {
-                return false;
-            }
-            m_items.Add(item);
-            return true;
-        }
-
-        public bool Contains(Element item) => m_items.Contains(item);
-
-        public void Clear() => m_items.Clear();
 
         public IEnumerator GetEnumerator() => m_items.GetEnumerator();
     }
@@ -508,9 +438,6 @@ namespace Autodesk.Revit.DB
         }
 
         public abstract bool Move(XYZ translation);
-
-        // Only rotation about a vertical axis is supported by the stand-in.
-        public abstract bool Rotate(Line axis, double angle);
     }
 
     public class LocationCurve : Location
@@ -535,12 +462,6 @@ namespace Autodesk.Revit.DB
         public override bool Move(XYZ translation)
         {
             Curve = m_owner.m_curve.Moved(translation);
-            return true;
-        }
-
-        public override bool Rotate(Line axis, double angle)
-        {
-            Curve = m_owner.m_curve.RotatedAboutZ(axis.Origin, angle);
             return true;
         }
     }
@@ -569,22 +490,6 @@ namespace Autodesk.Revit.DB
         public override bool Move(XYZ translation)
         {
             Point = m_owner.m_point + translation;
-            return true;
-        }
-
-        public override bool Rotate(Line axis, double angle)
-        {
-            m_owner.m_doc.EnsureModifiable();
-            m_owner.m_point = Curve.RotateAboutZ(m_owner.m_point, axis.Origin, angle);
-            double r = m_owner.m_rotation + angle;
-            double twoPi = 2.0 * Math.PI;
-            r %= twoPi;
-            if (r < 0)
-            {
-                r += twoPi;
-            }
-            m_owner.m_rotation = r;
-            m_owner.NoteModified();
             return true;
         }
     }

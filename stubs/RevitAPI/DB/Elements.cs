@@ -176,7 +176,6 @@ namespace Autodesk.Revit.DB
         public double MinimumYieldStress { get; set; }
         public double MetalReductionFactor { get; set; }
         public double MetalResistanceCalculationStrength { get; set; }
-        public bool IsValidObject => true;
 
         public void SetPoissonRatio(double poissonRatio) => PoissonRatio = new XYZ(poissonRatio, poissonRatio, poissonRatio);
 
@@ -214,13 +213,6 @@ namespace Autodesk.Revit.DB
         }
 
         public StructuralAsset GetStructuralAsset() => m_asset?.Copy();
-
-        public void SetStructuralAsset(StructuralAsset structuralAsset)
-        {
-            m_doc.EnsureModifiable();
-            m_asset = structuralAsset.Copy();
-            NoteModified();
-        }
     }
 
     public class FillPatternElement : Element
@@ -243,12 +235,6 @@ namespace Autodesk.Revit.DB
     public class PhaseArray : IEnumerable
     {
         private readonly List<Phase> m_items = new List<Phase>();
-
-        public int Size => m_items.Count;
-
-        public bool IsEmpty => m_items.Count == 0;
-
-        public Phase get_Item(int index) => m_items[index];
 
         public void Append(Phase item) => m_items.Add(item);
 
@@ -274,12 +260,6 @@ namespace Autodesk.Revit.DB
         {
             get { return Text(BuiltInParameter.PROJECT_NAME); }
             set { get_Parameter(BuiltInParameter.PROJECT_NAME).Set(value); }
-        }
-
-        public string Number
-        {
-            get { return Text(BuiltInParameter.PROJECT_NUMBER); }
-            set { get_Parameter(BuiltInParameter.PROJECT_NUMBER).Set(value); }
         }
 
         public string Address

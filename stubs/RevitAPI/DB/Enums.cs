@@ -1,5 +1,4 @@
 // Stand-in of the Revit 2022 API (Autodesk.Revit.*) for running the add-in without Revit.
-using System;
 
 namespace Autodesk.Revit.DB
 {
@@ -27,12 +26,9 @@ namespace Autodesk.Revit.DB
         INSTANCE_REFERENCE_LEVEL_PARAM = -1001383,
         STRUCTURAL_NUMBER_OF_STUDS = -1001529,
         STRUCTURAL_CAMBER = -1001530,
-        STRUCTURAL_MATERIAL_TYPE = -1001531,
-        FAMILY_STRUCT_MATERIAL_TYPE = -1001550,
         STRUCTURAL_BEND_DIR_ANGLE = -1001586,
         SYMBOL_NAME_PARAM = -1002001,
         SYMBOL_FAMILY_NAME_PARAM = -1002002,
-        SCHEDULE_LEVEL_PARAM = -1002062,
         SCHEDULE_BASE_LEVEL_PARAM = -1002063,
         SCHEDULE_TOP_LEVEL_PARAM = -1002064,
         SCHEDULE_BASE_LEVEL_OFFSET_PARAM = -1002065,
@@ -40,7 +36,6 @@ namespace Autodesk.Revit.DB
         COLUMN_TOP_ATTACHMENT_OFFSET_PARAM = -1002557,
         COLUMN_BASE_ATTACHMENT_OFFSET_PARAM = -1002558,
         STRUCTURAL_MATERIAL_PARAM = -1005500,
-        STRUCTURAL_SECTION_SHAPE = -1005501,
         STRUCTURAL_SECTION_COMMON_WIDTH = -1005502,
         STRUCTURAL_SECTION_COMMON_HEIGHT = -1005503,
         STRUCTURAL_SECTION_COMMON_DIAMETER = -1005504,
@@ -50,12 +45,6 @@ namespace Autodesk.Revit.DB
         STRUCTURAL_SECTION_COMMON_NOMINAL_WEIGHT = -1005512,
         STRUCTURAL_SECTION_ISHAPE_FLANGETHICKNESS = -1005524,
         STRUCTURAL_SECTION_ISHAPE_WEBTHICKNESS = -1005525,
-        STRUCTURAL_SECTION_ISHAPE_WEBHEIGHT = -1005526,
-        STRUCTURAL_SECTION_ISHAPE_FLANGEFILLET = -1005527,
-        STRUCTURAL_SECTION_ISHAPE_WEBFILLET = -1005528,
-        STRUCTURAL_SECTION_HSS_INNERFILLET = -1005529,
-        STRUCTURAL_SECTION_HSS_OUTERFILLET = -1005530,
-        STRUCTURAL_SECTION_NAME_KEY = -1005554,
         PROJECT_NUMBER = -1006316,
         PROJECT_NAME = -1006317,
         PROJECT_ADDRESS = -1006318,
@@ -66,7 +55,6 @@ namespace Autodesk.Revit.DB
         DATUM_TEXT = -1008000,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
         PHASE_CREATED = -1012100,
-        PHASE_DEMOLISHED = -1012101,
         YZ_JUSTIFICATION = -1152361,
         Y_JUSTIFICATION = -1152362,
         Y_OFFSET_VALUE = -1152363,
@@ -90,10 +78,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameterGroup
     {
         INVALID = -1,
-        PG_GENERAL = -5000173,
         PG_DATA = -5000175,
-        PG_MATERIALS = -5000105,
-        PG_GEOMETRY = -5000101,
         PG_IDENTITY_DATA = -5000100,
     }
 
@@ -112,9 +97,7 @@ namespace Autodesk.Revit.DB
         Started = 1,
         RolledBack = 2,
         Committed = 3,
-        Pending = 4,
         Error = 5,
-        Proceed = 6,
     }
 
     public enum FailureSeverity
@@ -122,25 +105,13 @@ namespace Autodesk.Revit.DB
         None = 0,
         Warning = 1,
         Error = 2,
-        DocumentCorruption = 3,
     }
 
     public enum FailureResolutionType
     {
         Invalid = -1,
-        Default = 0,
-        CreateElements = 1,
         DeleteElements = 2,
-        SkipElements = 3,
-        MoveElements = 4,
-        FixElements = 5,
         DetachElements = 6,
-        QuitEditMode = 7,
-        UnlockConstraints = 8,
-        SetValue = 9,
-        SaveDocument = 10,
-        ShowElements = 11,
-        Others = 12,
     }
 
     public enum FailureProcessingResult
@@ -148,34 +119,23 @@ namespace Autodesk.Revit.DB
         Continue = 0,
         ProceedWithRollBack = 1,
         ProceedWithCommit = 2,
-        WaitForUserInput = 3,
     }
 
     public enum MaterialAspect
     {
-        Appearance = 0,
         Structural = 1,
-        Thermal = 2,
     }
 
     public enum StructuralAssetClass
     {
-        Undefined = -1,
         Basic = 0,
         Generic = 1,
         Metal = 2,
-        Concrete = 3,
-        Wood = 4,
-        Liquid = 5,
-        Gas = 6,
-        Plastic = 7,
     }
 
     public enum StructuralBehavior
     {
         Isotropic = 0,
-        Orthotropic = 1,
-        TransverseIsotropic = 2,
     }
 
     public enum FillPatternTarget
@@ -192,20 +152,6 @@ namespace Autodesk.Revit.DB
 
     public enum ChangePriority
     {
-        Views = 0,
-        Annotations = 1,
-        DetailComponents = 2,
-        GridsLevelsReferencePlanes = 3,
-        RoomsSpacesZones = 4,
-        FloorsRoofsStructuralWalls = 5,
         Structure = 6,
-        FreeStandingComponents = 7,
-        InteriorWalls = 8,
-        MEPAccessoriesFittingsSegmentsWires = 9,
-        MEPFixtures = 10,
-        MEPSystems = 11,
-        MassingAndSite = 12,
-        Rebar = 13,
-        ConnectionsAndFabrication = 14,
     }
 }

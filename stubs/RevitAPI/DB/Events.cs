@@ -10,13 +10,11 @@ namespace Autodesk.Revit.DB.Events
         TransactionCommitted = 0,
         TransactionUndone = 1,
         TransactionRedone = 2,
-        TransactionRolledBack = 3,
         TransactionGroupRolledBack = 4,
     }
 
     public enum RevitAPIEventStatus
     {
-        Cancelled = -1,
         Succeeded = 0,
         Failed = 1,
     }
@@ -49,12 +47,6 @@ namespace Autodesk.Revit.DB.Events
         public Document GetDocument() => m_doc;
 
         public IList<string> GetTransactionNames() => m_names.ToList();
-
-        public ICollection<ElementId> GetAddedElementIds() => m_added.ToList();
-
-        public ICollection<ElementId> GetDeletedElementIds() => m_deleted.ToList();
-
-        public ICollection<ElementId> GetModifiedElementIds() => m_modified.ToList();
     }
 
     public class DocumentCreatedEventArgs : RevitAPIEventArgs
@@ -65,8 +57,6 @@ namespace Autodesk.Revit.DB.Events
         }
 
         public Document Document { get; }
-
-        public RevitAPIEventStatus Status => RevitAPIEventStatus.Succeeded;
     }
 
     public class DocumentOpenedEventArgs : RevitAPIEventArgs
@@ -77,8 +67,6 @@ namespace Autodesk.Revit.DB.Events
         }
 
         public Document Document { get; }
-
-        public RevitAPIEventStatus Status => RevitAPIEventStatus.Succeeded;
     }
 
     public class DocumentSavingEventArgs : RevitAPIEventArgs
@@ -89,8 +77,6 @@ namespace Autodesk.Revit.DB.Events
         }
 
         public Document Document { get; }
-
-        public bool Cancellable => false;
     }
 
     public class DocumentSavedEventArgs : RevitAPIEventArgs
@@ -117,8 +103,6 @@ namespace Autodesk.Revit.DB.Events
         public Document Document { get; }
 
         public string PathName { get; }
-
-        public bool Cancellable => false;
     }
 
     public class DocumentSavedAsEventArgs : RevitAPIEventArgs
@@ -148,8 +132,6 @@ namespace Autodesk.Revit.DB.Events
         public Document Document { get; }
 
         public int DocumentId { get; }
-
-        public bool Cancellable => false;
     }
 
     public class DocumentClosedEventArgs : RevitAPIEventArgs

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public enum AccessLevel
     {
         Public = 1,
-        Vendor = 2,
         Application = 3,
     }
 
@@ -32,7 +31,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string Documentation { get; internal set; } = string.Empty;
         public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
         public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
-        public bool IsValidObject => true;
 
         public static Schema Lookup(Guid guid)
         {
@@ -43,21 +41,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             }
         }
 
-        public static IList<Schema> ListSchemas()
-        {
-            lock (s_schemas)
-            {
-                return s_schemas.Values.ToList();
-            }
-        }
-
         public Field GetField(string fieldName) => m_fields.FirstOrDefault(f => f.FieldName == fieldName);
 
         public IList<Field> ListFields() => m_fields.ToList();
-
-        public bool ReadAccessGranted() => true;
-
-        public bool WriteAccessGranted() => true;
 
         internal static Schema Register(Schema schema)
         {
@@ -86,7 +72,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string FieldName { get; }
         public Type ValueType { get; }
         public string Documentation { get; internal set; } = string.Empty;
-        public bool IsValidObject => true;
     }
 
     public class FieldBuilder
@@ -100,14 +85,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             m_name = name;
             m_type = type;
         }
-
-        public FieldBuilder SetDocumentation(string documentation)
-        {
-            m_documentation = documentation;
-            return this;
-        }
-
-        public FieldBuilder SetSpec(ForgeTypeId specTypeId) => this;
     }
 
     public class SchemaBuilder
@@ -132,8 +109,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             m_guid = guid;
         }
 
-        public bool IsValidObject => true;
-
         public SchemaBuilder SetSchemaName(string schemaName)
         {
             m_name = schemaName;
@@ -149,12 +124,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetApplicationGUID(Guid applicationGUID)
         {
             m_applicationGuid = applicationGUID;
-            return this;
-        }
-
-        public SchemaBuilder SetDocumentation(string documentation)
-        {
-            m_documentation = documentation;
             return this;
         }
 
@@ -221,13 +190,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             m_schema = schema ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("schema");
         }
 
-        public Entity(Guid guid) : this(Schema.Lookup(guid)) { }
-
         public Schema Schema => m_schema;
-
-        public Guid SchemaGUID => m_schema != null ? m_schema.GUID : Guid.Empty;
-
-        public bool IsValidObject => true;
 
         public bool IsValid() => m_schema != null;
 
@@ -262,8 +225,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             }
             m_values[field.FieldName] = value;
         }
-
-        public void Clear(string fieldName) => m_values.Remove(fieldName);
 
         private Field FieldOf(string fieldName)
         {

@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
-        public XYZ() { }
-
         public XYZ(double x, double y, double z)
         {
             X = x;
@@ -20,15 +18,10 @@ namespace Autodesk.Revit.DB
         public double Z { get; }
 
         public static XYZ Zero => new XYZ(0, 0, 0);
-        public static XYZ BasisX => new XYZ(1, 0, 0);
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
-        public double this[int idx] => idx == 0 ? X : idx == 1 ? Y : Z;
-
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-
-        public bool IsZeroLength() => GetLength() == 0.0;
 
         public XYZ Normalize()
         {
@@ -39,11 +32,6 @@ namespace Autodesk.Revit.DB
             }
             return new XYZ(X / len, Y / len, Z / len);
         }
-
-        public XYZ Add(XYZ source) => this + source;
-        public XYZ Subtract(XYZ source) => this - source;
-        public XYZ Multiply(double value) => this * value;
-        public XYZ Divide(double value) => this / value;
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
 
         public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
@@ -55,21 +43,12 @@ namespace Autodesk.Revit.DB
 
         public double DistanceTo(XYZ source) => (this - source).GetLength();
 
-        public double AngleTo(XYZ source)
-        {
-            double c = DotProduct(source) / (GetLength() * source.GetLength());
-            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, c)));
-        }
-
-        public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1.0e-9);
-
         public bool IsAlmostEqualTo(XYZ source, double tolerance) => DistanceTo(source) <= tolerance;
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double v) => new XYZ(a.X * v, a.Y * v, a.Z * v);
-        public static XYZ operator *(double v, XYZ a) => new XYZ(a.X * v, a.Y * v, a.Z * v);
         public static XYZ operator /(XYZ a, double v) => new XYZ(a.X / v, a.Y / v, a.Z / v);
 
         public override string ToString()
@@ -88,25 +67,10 @@ namespace Autodesk.Revit.DB
 
         public abstract double Length { get; }
 
-        public bool IsBound => true;
-
-        public abstract double GetEndParameter(int index);
-
         // normalized: 0 is the start and 1 the end; otherwise the raw parameter.
         public abstract XYZ Evaluate(double parameter, bool normalized);
 
         internal abstract Curve Moved(XYZ translation);
-
-        internal abstract Curve RotatedAboutZ(XYZ center, double angle);
-
-        internal static XYZ RotateAboutZ(XYZ p, XYZ center, double angle)
-        {
-            double c = Math.Cos(angle);
-            double s = Math.Sin(angle);
-            double dx = p.X - center.X;
-            double dy = p.Y - center.Y;
-            return new XYZ(center.X + dx * c - dy * s, center.Y + dx * s + dy * c, p.Z);
-        }
     }
 
     public class Line : Curve
@@ -140,10 +104,6 @@ namespace Autodesk.Revit.DB
             return new Line(endpoint1, endpoint2);
         }
 
-        public XYZ Direction => (m_p1 - m_p0).Normalize();
-
-        public XYZ Origin => m_p0;
-
         public override XYZ GetEndPoint(int index)
         {
             if (index != 0 && index != 1)
@@ -155,8 +115,6 @@ namespace Autodesk.Revit.DB
 
         public override double Length => m_p0.DistanceTo(m_p1);
 
-        public override double GetEndParameter(int index) => index == 0 ? 0.0 : Length;
-
         public override XYZ Evaluate(double parameter, bool normalized)
         {
             double t = normalized ? parameter : parameter / Length;
@@ -164,11 +122,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal override Curve Moved(XYZ translation) => new Line(m_p0 + translation, m_p1 + translation);
-
-        internal override Curve RotatedAboutZ(XYZ center, double angle)
-        {
-            return new Line(RotateAboutZ(m_p0, center, angle), RotateAboutZ(m_p1, center, angle));
-        }
     }
 
     public class Arc : Curve
@@ -229,19 +182,7 @@ namespace Autodesk.Revit.DB
             return ang;
         }
 
-        public XYZ Center => m_center;
-
-        public double Radius => m_radius;
-
-        public XYZ Normal => m_xAxis.CrossProduct(m_yAxis);
-
-        public XYZ XDirection => m_xAxis;
-
-        public XYZ YDirection => m_yAxis;
-
         public override double Length => m_radius * m_endAngle;
-
-        public override double GetEndParameter(int index) => index == 0 ? 0.0 : m_endAngle;
 
         public override XYZ GetEndPoint(int index)
         {
@@ -266,13 +207,6 @@ namespace Autodesk.Revit.DB
         {
             return new Arc(m_center + translation, m_radius, m_xAxis, m_yAxis, m_endAngle);
         }
-
-        internal override Curve RotatedAboutZ(XYZ center, double angle)
-        {
-            XYZ origin = XYZ.Zero;
-            return new Arc(RotateAboutZ(m_center, center, angle), m_radius, RotateAboutZ(m_xAxis, origin, angle),
-                           RotateAboutZ(m_yAxis, origin, angle), m_endAngle);
-        }
     }
 
     public class Color
@@ -287,6 +221,5 @@ namespace Autodesk.Revit.DB
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => true;
     }
 }

@@ -107,28 +107,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsReadOnly => m_spec.ReadOnly;
 
-        public bool UserModifiable => !m_spec.ReadOnly;
-
-        public bool IsShared => m_spec.Guid != Guid.Empty;
-
-        public Guid GUID
-        {
-            get
-            {
-                if (m_spec.Guid == Guid.Empty)
-                {
-                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
-                }
-                return m_spec.Guid;
-            }
-        }
-
-        public ElementId Id => m_spec.Bip != BuiltInParameter.INVALID ? new ElementId(m_spec.Bip) : ElementId.InvalidElementId;
-
-        public Element Element => m_elem;
-
-        public bool HasValue => m_elem.GetValue(m_spec) != null;
-
         private object Value => m_elem.GetValue(m_spec) ?? m_spec.DefaultValue();
 
         public string AsString() => m_spec.Storage == StorageType.String ? (string)m_elem.GetValue(m_spec) : null;
@@ -186,10 +164,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> m_items = new List<Parameter>();
 
-        public int Size => m_items.Count;
-
-        public bool IsEmpty => m_items.Count == 0;
-
         public bool Insert(Parameter item)
         {
             m_items.Add(item);
@@ -226,8 +200,6 @@ namespace Autodesk.Revit.DB
         }
 
         public BuiltInParameter BuiltInParameter { get; }
-
-        public ElementId Id => BuiltInParameter != BuiltInParameter.INVALID ? new ElementId(BuiltInParameter) : ElementId.InvalidElementId;
 
         public bool Visible { get; internal set; } = true;
     }
@@ -272,10 +244,6 @@ namespace Autodesk.Revit.DB
 
         public ForgeTypeId GetDataType() => m_type;
 
-        public void SetDataType(ForgeTypeId dataType) => m_type = dataType;
-
-        public bool IsValidObject => true;
-
         public void Dispose() { }
     }
 
@@ -295,15 +263,11 @@ namespace Autodesk.Revit.DB
 
     public class InstanceBinding : ElementBinding
     {
-        public InstanceBinding() : base(new CategorySet()) { }
-
         public InstanceBinding(CategorySet categorySet) : base(categorySet) { }
     }
 
     public class TypeBinding : ElementBinding
     {
-        public TypeBinding() : base(new CategorySet()) { }
-
         public TypeBinding(CategorySet categorySet) : base(categorySet) { }
     }
 
@@ -368,10 +332,6 @@ namespace Autodesk.Revit.DB
             m_doc = doc;
         }
 
-        public int Size => m_entries.Count;
-
-        public bool IsEmpty => m_entries.Count == 0;
-
         internal BindingEntry Find(Definition key)
         {
             Guid guid = Guid.Empty;
@@ -388,14 +348,6 @@ namespace Autodesk.Revit.DB
                 return null;
             }
             return m_entries.FirstOrDefault(e => e.Definition.m_guid == guid);
-        }
-
-        public bool Contains(Definition key) => key != null && Find(key) != null;
-
-        public Binding get_Item(Definition key)
-        {
-            BindingEntry entry = Find(key);
-            return entry?.MakeBinding(m_doc);
         }
 
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(this, m_entries.ToList());
@@ -420,8 +372,6 @@ namespace Autodesk.Revit.DB
     {
         internal BindingMap(Document doc) : base(doc) { }
 
-        public bool Insert(Definition key, Binding item) => Insert(key, item, BuiltInParameterGroup.PG_DATA);
-
         public bool Insert(Definition key, Binding item, BuiltInParameterGroup parameterGroup)
         {
             CheckArguments(key, item);
@@ -431,33 +381,6 @@ namespace Autodesk.Revit.DB
                 return false;
             }
             Add(key, (ElementBinding)item, parameterGroup);
-            return true;
-        }
-
-        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, BuiltInParameterGroup.PG_DATA);
-
-        public bool ReInsert(Definition key, Binding item, BuiltInParameterGroup parameterGroup)
-        {
-            CheckArguments(key, item);
-            m_doc.EnsureModifiable();
-            BindingEntry old = Find(key);
-            if (old != null)
-            {
-                m_entries = m_entries.Where(e => e != old).ToList();
-            }
-            Add(key, (ElementBinding)item, parameterGroup);
-            return true;
-        }
-
-        public bool Remove(Definition key)
-        {
-            m_doc.EnsureModifiable();
-            BindingEntry old = Find(key);
-            if (old == null)
-            {
-                return false;
-            }
-            m_entries = m_entries.Where(e => e != old).ToList();
             return true;
         }
 
@@ -520,13 +443,7 @@ namespace Autodesk.Revit.DB
             return m_pos < m_entries.Count;
         }
 
-        public void Reset() => m_pos = -1;
-
-        public bool IsDone() => m_pos >= m_entries.Count;
-
         public Definition Key => m_entries[m_pos].Definition;
-
-        public object Current => m_entries[m_pos].MakeBinding(m_map.m_doc);
     }
 
     public class ForgeTypeId : IEquatable<ForgeTypeId>
@@ -539,8 +456,6 @@ namespace Autodesk.Revit.DB
         }
 
         public string TypeId { get; }
-
-        public bool Empty() => TypeId.Length == 0;
 
         public bool Equals(ForgeTypeId other) => !ReferenceEquals(other, null) && other.TypeId == TypeId;
 
@@ -566,8 +481,6 @@ namespace Autodesk.Revit.DB
     {
         public static ForgeTypeId Length => new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
         public static ForgeTypeId Angle => new ForgeTypeId("autodesk.spec.aec:angle-2.0.0");
-        public static ForgeTypeId Number => new ForgeTypeId("autodesk.spec:spec.double-2.0.0");
-        public static ForgeTypeId Area => new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
 
         public static class String
         {
@@ -593,50 +506,13 @@ namespace Autodesk.Revit.DB
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Feet => new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
-        public static ForgeTypeId Inches => new ForgeTypeId("autodesk.unit.unit:inches-1.0.1");
         public static ForgeTypeId FeetFractionalInches => new ForgeTypeId("autodesk.unit.unit:feetFractionalInches-1.0.0");
-        public static ForgeTypeId FractionalInches => new ForgeTypeId("autodesk.unit.unit:fractionalInches-1.0.0");
         public static ForgeTypeId Millimeters => new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId Centimeters => new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId Meters => new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId MetersCentimeters => new ForgeTypeId("autodesk.unit.unit:metersCentimeters-1.0.1");
-        public static ForgeTypeId Radians => new ForgeTypeId("autodesk.unit.unit:radians-1.0.1");
         public static ForgeTypeId Degrees => new ForgeTypeId("autodesk.unit.unit:degrees-1.0.1");
         public static ForgeTypeId General => new ForgeTypeId("autodesk.unit.unit:general-1.0.1");
-    }
-
-    public static class UnitUtils
-    {
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / FeetPer(unitTypeId);
-
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * FeetPer(unitTypeId);
-
-        // How many of the given unit make one internal unit (feet for lengths, radians for angles).
-        private static double FeetPer(ForgeTypeId unit)
-        {
-            if (unit == UnitTypeId.Inches || unit == UnitTypeId.FractionalInches)
-            {
-                return 12.0;
-            }
-            if (unit == UnitTypeId.Millimeters)
-            {
-                return 304.8;
-            }
-            if (unit == UnitTypeId.Centimeters)
-            {
-                return 30.48;
-            }
-            if (unit == UnitTypeId.Meters || unit == UnitTypeId.MetersCentimeters)
-            {
-                return 0.3048;
-            }
-            if (unit == UnitTypeId.Degrees)
-            {
-                return 180.0 / Math.PI;
-            }
-            return 1.0;
-        }
     }
 
     public enum UnitSystem
@@ -648,12 +524,6 @@ namespace Autodesk.Revit.DB
     public class FormatOptions
     {
         private ForgeTypeId m_unit;
-
-        public FormatOptions()
-        {
-            m_unit = new ForgeTypeId();
-            UseDefault = true;
-        }
 
         public FormatOptions(ForgeTypeId unitTypeId)
         {
@@ -700,11 +570,6 @@ namespace Autodesk.Revit.DB
                 return fo.Copy();
             }
             return new FormatOptions(UnitTypeId.General, 0.01);
-        }
-
-        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options)
-        {
-            m_options[specTypeId.TypeId] = options.Copy();
         }
 
         internal Units Copy()

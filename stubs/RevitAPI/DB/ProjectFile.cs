@@ -33,8 +33,6 @@ namespace Autodesk.Revit.DB
             m_app.RaiseDocumentSaved(this);
         }
 
-        public void SaveAs(string filepath) => SaveAs(filepath, new SaveAsOptions());
-
         public void SaveAs(string filepath, SaveAsOptions options)
         {
             if (string.IsNullOrEmpty(filepath))
@@ -54,8 +52,6 @@ namespace Autodesk.Revit.DB
             m_title = Path.GetFileNameWithoutExtension(filepath);
             m_app.RaiseDocumentSavedAs(this, original);
         }
-
-        public bool Close() => Close(true);
 
         public bool Close(bool saveModified)
         {

@@ -123,10 +123,6 @@ namespace Autodesk.Revit.DB
             m_file = file;
         }
 
-        public int Size => m_groups.Count;
-
-        public bool IsEmpty => m_groups.Count == 0;
-
         public DefinitionGroup get_Item(string name) => m_groups.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
@@ -175,13 +171,7 @@ namespace Autodesk.Revit.DB
             m_group = group;
         }
 
-        public int Size => m_items.Count;
-
-        public bool IsEmpty => m_items.Count == 0;
-
         public Definition get_Item(string name) => m_items.FirstOrDefault(d => d.Name == name);
-
-        public bool Contains(Definition definition) => m_items.Contains(definition as ExternalDefinition);
 
         public Definition Create(ExternalDefinitionCreationOptions option)
         {

@@ -1,5 +1,4 @@
 // Stand-in of the Revit 2022 API (Autodesk.Revit.*) for running the add-in without Revit.
-using System;
 
 namespace Autodesk.Revit.DB.Structure
 {
@@ -9,37 +8,24 @@ namespace Autodesk.Revit.DB.Structure
         Beam = 1,
         Brace = 2,
         Column = 3,
-        Footing = 4,
         UnknownFraming = 5,
     }
 
     public enum StructuralInstanceUsage
     {
-        Undefined,
-        Wall,
-        Column,
-        Girder,
-        Joist,
-        Purlin,
-        Brace,
-        HorizontalBracing,
-        KickerBracing,
-        Other,
-        TrussChord,
-        TrussWeb,
-        Automatic,
+        Undefined = 0,
+        Column = 2,
+        Girder = 3,
+        Joist = 4,
+        Purlin = 5,
+        Brace = 6,
+        HorizontalBracing = 7,
+        Other = 9,
     }
 
     public enum StructuralMaterialType
     {
-        Undefined = 0,
         Steel = 1,
-        Concrete = 2,
-        Wood = 3,
-        Other = 4,
-        PrecastConcrete = 5,
-        Generic = 6,
-        Aluminum = 7,
     }
 }
 
@@ -62,17 +48,14 @@ namespace Autodesk.Revit.DB.Structure.StructuralSections
 
     public enum StructuralSectionGeneralShape
     {
-        NotDefined,
-        GeneralI,
-        GeneralT,
-        GeneralH,
-        GeneralR,
-        GeneralF,
-        GeneralS,
-        GeneralW,
-        GeneralU,
-        GeneralLA,
-        GeneralLS,
+        NotDefined = 0,
+        GeneralI = 1,
+        GeneralT = 2,
+        GeneralH = 3,
+        GeneralR = 4,
+        GeneralW = 7,
+        GeneralU = 8,
+        GeneralLA = 9,
     }
 
     public class StructuralSection
@@ -115,8 +98,6 @@ namespace Autodesk.Revit.DB.Structure.StructuralSections
         public double NominalWeight { get; set; }
 
         public double SectionArea { get; set; }
-
-        public bool IsValidObject => true;
 
         // Reads a section dimension from the type's parameter of that built-in id (0 when absent).
         internal static double Dim(FamilySymbol symbol, BuiltInParameter bip)

@@ -22,17 +22,7 @@ namespace Autodesk.Revit.DB
             m_name = name ?? string.Empty;
         }
 
-        public bool IsValidObject => true;
-
-        public string GetName() => m_name;
-
-        public void SetName(string name) => m_name = name;
-
-        public TransactionStatus GetStatus() => m_status;
-
         public bool HasStarted() => m_status == TransactionStatus.Started;
-
-        public bool HasEnded() => m_status == TransactionStatus.Committed || m_status == TransactionStatus.RolledBack;
 
         public FailureHandlingOptions GetFailureHandlingOptions() => m_options.Copy();
 
@@ -118,8 +108,6 @@ namespace Autodesk.Revit.DB
             return m_status;
         }
 
-        public TransactionStatus RollBack(FailureHandlingOptions options) => RollBack();
-
         private void RollBackInternal()
         {
             m_doc.Restore(m_before);
@@ -153,14 +141,6 @@ namespace Autodesk.Revit.DB
         {
             m_doc = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
         }
-
-        public bool IsValidObject => true;
-
-        public TransactionStatus GetStatus() => m_status;
-
-        public bool HasStarted() => m_status == TransactionStatus.Started;
-
-        public bool HasEnded() => m_status == TransactionStatus.Committed || m_status == TransactionStatus.RolledBack;
 
         public TransactionStatus Start()
         {
@@ -232,18 +212,6 @@ namespace Autodesk.Revit.DB
             m_name = name ?? string.Empty;
         }
 
-        public bool IsValidObject => true;
-
-        public string GetName() => m_name;
-
-        public void SetName(string name) => m_name = name;
-
-        public TransactionStatus GetStatus() => m_status;
-
-        public bool HasStarted() => m_status == TransactionStatus.Started;
-
-        public bool HasEnded() => m_status == TransactionStatus.Committed || m_status == TransactionStatus.RolledBack;
-
         public TransactionStatus Start() => Start(m_name);
 
         public TransactionStatus Start(string name)
@@ -257,18 +225,6 @@ namespace Autodesk.Revit.DB
             m_steps.Clear();
             m_doc.m_groups.Add(this);
             m_status = TransactionStatus.Started;
-            return m_status;
-        }
-
-        // The transactions committed in the group stay separate undo steps.
-        public TransactionStatus Commit()
-        {
-            End();
-            foreach (UndoStep step in m_steps)
-            {
-                m_doc.AddUndoStep(step);
-            }
-            m_status = TransactionStatus.Committed;
             return m_status;
         }
 
@@ -323,37 +279,12 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         internal IFailuresPreprocessor m_preprocessor;
-        internal bool m_clearAfterRollback;
-        internal bool m_delayedMiniWarnings;
-        internal bool m_forcedModalHandling = true;
 
         internal FailureHandlingOptions() { }
 
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor)
         {
             m_preprocessor = preprocessor;
-            return this;
-        }
-
-        public IFailuresPreprocessor GetFailuresPreprocessor() => m_preprocessor;
-
-        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback)
-        {
-            m_clearAfterRollback = clearAfterRollback;
-            return this;
-        }
-
-        public bool GetClearAfterRollback() => m_clearAfterRollback;
-
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed)
-        {
-            m_delayedMiniWarnings = delayed;
-            return this;
-        }
-
-        public FailureHandlingOptions SetForcedModalHandling(bool forcedModal)
-        {
-            m_forcedModalHandling = forcedModal;
             return this;
         }
 
@@ -377,28 +308,11 @@ namespace Autodesk.Revit.DB
             m_transactionName = transactionName;
         }
 
-        public bool IsValidObject => true;
-
-        public Document GetDocument() => m_doc;
-
-        public string GetTransactionName() => m_transactionName;
-
         public IList<FailureMessageAccessor> GetFailureMessages() => m_doc.m_failures.ToList();
-
-        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => m_doc.m_failures.Where(f => f.GetSeverity() == severity).ToList();
 
         public FailureSeverity GetSeverity()
         {
             return m_doc.m_failures.Count == 0 ? FailureSeverity.None : m_doc.m_failures.Max(f => f.GetSeverity());
-        }
-
-        public void DeleteWarning(FailureMessageAccessor failure)
-        {
-            if (failure.GetSeverity() != FailureSeverity.Warning)
-            {
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The failure is not a warning.", "failure");
-            }
-            m_doc.m_failures.Remove(failure);
         }
 
         public void DeleteAllWarnings()
@@ -420,14 +334,6 @@ namespace Autodesk.Revit.DB
             m_doc.m_failures.Remove(failure);
         }
 
-        public void ResolveFailures(IList<FailureMessageAccessor> failures)
-        {
-            foreach (FailureMessageAccessor failure in failures.ToList())
-            {
-                ResolveFailure(failure);
-            }
-        }
-
         public void JournalFailures(IList<FailureMessageAccessor> failures)
         {
         }
@@ -439,8 +345,6 @@ namespace Autodesk.Revit.DB
             m_rollBackRequested = true;
             return TransactionStatus.RolledBack;
         }
-
-        public bool IsTransactionBeingCommitted() => true;
     }
 
     public class FailureMessageAccessor
@@ -461,17 +365,9 @@ namespace Autodesk.Revit.DB
             m_current = m_resolutions.Count > 0 ? m_resolutions[0] : FailureResolutionType.Invalid;
         }
 
-        public bool IsValidObject => true;
-
         public FailureSeverity GetSeverity() => m_severity;
 
         public string GetDescriptionText() => m_description;
-
-        public ICollection<ElementId> GetFailingElementIds() => m_failing.ToList();
-
-        public ICollection<ElementId> GetAdditionalElementIds() => new List<ElementId>();
-
-        public bool HasResolutions() => m_resolutions.Count > 0;
 
         public bool HasResolutionOfType(FailureResolutionType type) => m_resolutions.Contains(type);
 
@@ -485,8 +381,6 @@ namespace Autodesk.Revit.DB
             }
             m_current = resolutionType;
         }
-
-        public string GetDefaultResolutionCaption() => m_current.ToString();
 
         // DeleteElements removes the failing elements after the first.
         internal void ApplyResolution(Document doc)

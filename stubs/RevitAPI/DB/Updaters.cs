@@ -14,10 +14,6 @@ namespace Autodesk.Revit.DB
             m_guid = val;
         }
 
-        public Guid GetGUID() => m_guid;
-
-        public string GetAddInName() => string.Empty;
-
         public bool Equals(AddInId other) => !ReferenceEquals(other, null) && other.m_guid == m_guid;
 
         public override bool Equals(object obj) => Equals(obj as AddInId);
@@ -35,12 +31,6 @@ namespace Autodesk.Revit.DB
             m_addInId = addInId ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("addInId");
             m_guid = updaterGuid;
         }
-
-        public AddInId GetAddInId() => m_addInId;
-
-        public Guid GetGUID() => m_guid;
-
-        public bool IsValidObject => true;
 
         public bool Equals(UpdaterId other) => !ReferenceEquals(other, null) && other.m_guid == m_guid && other.m_addInId.Equals(m_addInId);
 
@@ -68,8 +58,6 @@ namespace Autodesk.Revit.DB
         {
             return new ChangeType(changeType1.m_kinds | changeType2.m_kinds);
         }
-
-        public bool IsValidObject => true;
     }
 
     public interface IUpdater
@@ -105,15 +93,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetAddedElementIds() => m_added.ToList();
 
         public ICollection<ElementId> GetDeletedElementIds() => m_deleted.ToList();
-
-        public ICollection<ElementId> GetModifiedElementIds() => m_modified.ToList();
-
-        public bool IsChangeTriggered(ElementId id, ChangeType type)
-        {
-            return ((type.m_kinds & ChangeType.Addition) != 0 && m_added.Contains(id))
-                || ((type.m_kinds & ChangeType.Deletion) != 0 && m_deleted.Contains(id))
-                || ((type.m_kinds & ChangeType.Modification) != 0 && m_modified.Contains(id));
-        }
     }
 
     public static class UpdaterRegistry
@@ -140,19 +119,7 @@ namespace Autodesk.Revit.DB
 
         public static bool IsUpdaterRegistered(UpdaterId id) => Find(id) != null;
 
-        public static bool IsUpdaterRegistered(UpdaterId id, Document document)
-        {
-            Registration reg = Find(id);
-            return reg != null && (reg.Document == null || reg.Document == document);
-        }
-
-        public static void RegisterUpdater(IUpdater updater) => Register(updater, null, false);
-
-        public static void RegisterUpdater(IUpdater updater, bool isOptional) => Register(updater, null, isOptional);
-
         public static void RegisterUpdater(IUpdater updater, Document document) => Register(updater, document, false);
-
-        public static void RegisterUpdater(IUpdater updater, Document document, bool isOptional) => Register(updater, document, isOptional);
 
         private static void Register(IUpdater updater, Document document, bool isOptional)
         {
@@ -173,44 +140,16 @@ namespace Autodesk.Revit.DB
             s_registrations.Remove(reg);
         }
 
-        public static void UnregisterUpdater(UpdaterId id, Document document) => UnregisterUpdater(id);
-
         public static void SetIsUpdaterOptional(UpdaterId id, bool isOptional)
         {
             Registration reg = Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.", "id");
             reg.Optional = isOptional;
         }
 
-        public static bool IsUpdaterOptional(UpdaterId id) => Find(id)?.Optional ?? false;
-
-        public static void EnableUpdater(UpdaterId id) => SetEnabled(id, true);
-
-        public static void DisableUpdater(UpdaterId id) => SetEnabled(id, false);
-
-        public static bool IsUpdaterEnabled(UpdaterId id) => Find(id)?.Enabled ?? false;
-
-        private static void SetEnabled(UpdaterId id, bool enabled)
-        {
-            Registration reg = Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.", "id");
-            reg.Enabled = enabled;
-        }
-
-        public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change) => AddTrigger(id, null, filter, change);
-
         public static void AddTrigger(UpdaterId id, Document document, ElementFilter filter, ChangeType change)
         {
             Registration reg = Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.", "id");
             reg.Triggers.Add(new Trigger { Document = document, Filter = filter, Change = change });
-        }
-
-        public static void RemoveAllTriggers(UpdaterId id)
-        {
-            Find(id)?.Triggers.Clear();
-        }
-
-        public static void RemoveDocumentTriggers(UpdaterId id, Document document)
-        {
-            Find(id)?.Triggers.RemoveAll(t => t.Document == document);
         }
 
         // Called when a transaction commits: each updater whose triggers match what the
