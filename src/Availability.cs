@@ -8,7 +8,7 @@ namespace CalreDex
     /// </summary>
     public class RevitExportAllAccessibilityCheck : IExternalCommandAvailability
     {
-        public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
+        public virtual bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
         {
             UIDocument uiDoc = applicationData.ActiveUIDocument;
             return uiDoc != null && !uiDoc.Document.IsFamilyDocument;
@@ -18,37 +18,27 @@ namespace CalreDex
     /// <summary>
     /// The selection exports need an open project document and something selected.
     /// </summary>
-    public class RevitExportSelectedAccessibilityCheck : IExternalCommandAvailability
+    public class RevitExportSelectedAccessibilityCheck : RevitExportAllAccessibilityCheck
     {
-        public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
+        public override bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
         {
-            UIDocument uiDoc = applicationData.ActiveUIDocument;
-            return uiDoc != null && !uiDoc.Document.IsFamilyDocument && uiDoc.Selection.GetElementIds().Count > 0;
+            return base.IsCommandAvailable(applicationData, selectedCategories)
+                && applicationData.ActiveUIDocument.Selection.GetElementIds().Count > 0;
         }
     }
 
     /// <summary>
     /// The import needs an open project document.
     /// </summary>
-    public class RevitImportAccessibilityCheck : IExternalCommandAvailability
+    public class RevitImportAccessibilityCheck : RevitExportAllAccessibilityCheck
     {
-        public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
-        {
-            UIDocument uiDoc = applicationData.ActiveUIDocument;
-            return uiDoc != null && !uiDoc.Document.IsFamilyDocument;
-        }
     }
 
     /// <summary>
     /// The material setup maps the families of the active project, so it needs an open project
     /// document.
     /// </summary>
-    public class RevitMtrlSetupAccessibilityCheck : IExternalCommandAvailability
+    public class RevitMtrlSetupAccessibilityCheck : RevitExportAllAccessibilityCheck
     {
-        public bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories)
-        {
-            UIDocument uiDoc = applicationData.ActiveUIDocument;
-            return uiDoc != null && !uiDoc.Document.IsFamilyDocument;
-        }
     }
 }
