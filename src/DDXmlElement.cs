@@ -525,6 +525,8 @@ namespace CalreDex
         {
             if (!ReplaceElement)
                 return true;
+            // The import sets the tracking up before it applies the elements.
+            m_ddsp = RevitSentry.DormeNexParms ?? m_ddsp;
 
             try
             {

@@ -504,7 +504,7 @@ namespace CalreDex
                 // step, and RollBack undoes all of them, including any that were committed.
                 using (TransactionGroup tg = new TransactionGroup(revitDoc))
                 {
-                    tg.Start();
+                    tg.Start(repStr);
                     cdu.UpdateConnDormeNex(root);
 
                     // add the export info to the history (DormeNex Exports panel)

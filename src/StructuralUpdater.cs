@@ -18,7 +18,7 @@ namespace CalreDex
 
         public void Execute(UpdaterData data)
         {
-            // Added elements (also those an undo or redo brings back) get the current sequence.
+            // Added elements get the current sequence; Revit runs no updater on undo or redo.
             RevitSentry.AddElementSet(data.GetDocument(), data.GetAddedElementIds());
             RevitSentry.DeleteElementSet(data.GetDeletedElementIds());
         }

@@ -268,6 +268,11 @@ namespace CalreDex.Tests
                 s.Host.Undo();
                 Assert.Equal(0.0, Start(s, 1016).Y, 6);
                 Assert.Equal(members, s.Host.Members());
+
+                // the undone import is taken back: its file shows the same changes again
+                changes.Clear();
+                Assert.Equal(Result.Succeeded, Import(s, Changed(ack), ChangeDialog(changes, new List<string>(), "OK")));
+                Assert.Equal(5, changes.Count);
             }
         }
 
@@ -296,6 +301,29 @@ namespace CalreDex.Tests
                 Assert.Equal(17.7 / 12.0, added["W18X35"].Symbol.get_Parameter(BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT).AsDouble(), 4);
                 Assert.Equal(15.0, Start(s, added["W18X35"].Id.IntegerValue).Y, 6);
                 Assert.Equal(made["SDS2_GUID"].InnerText, P(s, added["W18X35"].Id.IntegerValue, "SDS2_GUID"));
+            }
+        }
+
+        [Fact]
+        public void FirstImportIntoANewProjectWritesTheSds2Ids()
+        {
+            using (var s = new RevitSession())
+            {
+                s.Open();
+                // a job's file that adds one member, for a project not saved yet
+                XmlDocument file = TransferFiles.TurnRound(Steps.Export(s, "ExportAllToSDS2", "export.xml", true), 1);
+                file.SelectSingleNode("//Revit/Document/Path").InnerText = string.Empty;
+                XmlElement added = NewMember(file, "W14X30", "Wide Flange", 60);
+                foreach (XmlElement e in file.SelectNodes("RevitIntegration/Model/Element").Cast<XmlElement>().Where(e => e != added).ToList())
+                {
+                    e.ParentNode.RemoveChild(e);
+                }
+                s.Host.NewProject();
+                Assert.Equal(Result.Succeeded, Import(s, file));
+
+                FamilyInstance member = new FilteredElementCollector(s.Document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
+                Assert.Equal(added["SDS2_GUID"].InnerText, member.LookupParameter("SDS2_GUID").AsString());
+                Assert.NotEmpty(member.LookupParameter("SDS2_HASH").AsString());
             }
         }
 

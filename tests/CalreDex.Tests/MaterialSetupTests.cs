@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
@@ -66,9 +67,13 @@ namespace CalreDex.Tests
                 s.Open();
                 s.Host.NewProject();
                 string file = s.PathOf("Families/W-Wide Flange.rfa");
+                // a steel family of another category (Generic Models) gets no row
+                string generic = s.PathOf("Families/Generic.rfa");
+                File.WriteAllText(generic, File.ReadAllText(file).Replace("OST_StructuralFraming", "-2000151").Replace("W-Wide Flange", "Generic"));
                 // a project with no steel families asks for family files at once
-                Dialogs.ChooseFile(file);
+                Dialogs.ChooseFile("\"" + generic + "\" \"" + file + "\"");
                 string row = null;
+                string[] families = null;
                 Dialogs.Answer(f =>
                 {
                     if (!(f is BaseTypeSelect))
@@ -77,11 +82,13 @@ namespace CalreDex.Tests
                     }
                     ComboBox[] combos = RowCombos(f, "W-Wide Flange");
                     row = combos[0].Text + " " + combos[1].Text;
+                    families = Dialogs.AllControls(f).OfType<TableLayoutPanel>().Single().Controls.OfType<Label>().Select(l => l.Text).ToArray();
                     return Dialogs.Click(f, "Save");
                 });
                 Assert.Equal(Result.Succeeded, s.Host.Click("SetupMtrlMapping"));
                 Assert.Equal(0, Dialogs.Pending);
                 Assert.Equal("WideFlange Imperial", row);
+                Assert.DoesNotContain("Generic", families);
 
                 FamilyItem item = RevitSentry.BasenameFamilyMap.GetFamilyItem("Wide Flange", false, false);
                 Assert.Equal("W-Wide Flange", item.FamilyName);

@@ -379,9 +379,13 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        // Every category number has its category, as in Revit; the unlisted ones are named by number.
         public Category get_Item(BuiltInCategory categoryId)
         {
-            m_categories.TryGetValue(categoryId, out Category cat);
+            if (!m_categories.TryGetValue(categoryId, out Category cat))
+            {
+                cat = m_categories[categoryId] = new Category(categoryId, categoryId.ToString());
+            }
             return cat;
         }
 
