@@ -118,7 +118,7 @@ namespace CalreDex {
       /// filled before the material list because SetMtrlTypeEntries reads the unit index.
       /// </summary>
       private void AddRow(BasenameFamily.FamilyBaseSet bItem) {
-	 var row = BaseTypeTable.RowCount + 1;
+	 var row = BaseTypeTable.RowCount;
 	 FamilyRow fa = new FamilyRow();
 	 fa.BaseLabel.Text = bItem.familyName;
 	 BaseTypeTable.Controls.Add(fa.BaseLabel, 0, row);
@@ -140,7 +140,7 @@ namespace CalreDex {
 	    fa.BaseButton.Tag = bItem;
 	 }
 	 m_fa.Add(fa);
-	 BaseTypeTable.RowCount = row;
+	 BaseTypeTable.RowCount = row + 1;
       }
       /// <summary>
       /// Gives the first three columns a fixed width: the widest text plus twice the table's left

@@ -64,8 +64,9 @@ namespace CalreDex
 
                 setConnDesignDisable = RevitSentry.ConnDesignClass.GetProperty("DisableConnectionDesign", typeof(bool));
                 // Connection design is switched off for as long as this bridge lives; Dispose
-                // switches it back on, so every instance must be disposed.
-                setConnDesignDisable.GetSetMethod().Invoke(null, new object[] { true });
+                // switches it back on, so every instance must be disposed. A library without the
+                // property has nothing to switch.
+                setConnDesignDisable?.GetSetMethod().Invoke(null, new object[] { true });
 
                 getMemberInfoStorage = RevitSentry.ConnDesignClass.GetProperty("StorageSchemaForMemberInfo", typeof(Schema));
                 getProjectVersion = RevitSentry.ConnDesignClass.GetProperty("ProjectVersion", typeof(int));

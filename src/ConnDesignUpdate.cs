@@ -147,7 +147,7 @@ namespace CalreDex
             if (!ImportConnections) return;
             if( callCreateGradesMapping != null )
             {
-                callCreateGradesMapping.Invoke(objConnDesign, new object[] { sds_mapping });
+                callCreateGradesMapping.Invoke(objConnDesign, new object[] { sds_mapping, revitDoc.IsModifiable });
             }
         }
 

@@ -133,7 +133,7 @@ namespace CalreDex
                         // local copy uses the same name in the encryption header.
                         if (revitDoc.IsWorkshared)
                         {
-                            fileNameWithoutExtension = Path.GetFileNameWithoutExtension(revitDoc.GetWorksharingCentralModelPath().ToString());
+                            fileNameWithoutExtension = Path.GetFileNameWithoutExtension(ModelPathUtils.ConvertModelPathToUserVisiblePath(revitDoc.GetWorksharingCentralModelPath()));
                         }
                         else
                         {
@@ -657,7 +657,7 @@ namespace CalreDex
                 {
                     if (subTrans.Start() == TransactionStatus.Started)
                     {
-                        hashParam.Set(genHash);
+                        hashParam?.Set(genHash);
                         seqParam.Set((int)RevitSentry.CurSequence);
                         subTrans.Commit();
                     }
@@ -716,7 +716,7 @@ namespace CalreDex
                 {
                     if (subTrans.Start() == TransactionStatus.Started)
                     {
-                        hashParam.Set(genHash);
+                        hashParam?.Set(genHash);
                         seqParam.Set((int)RevitSentry.CurSequence);
                         subTrans.Commit();
                     }

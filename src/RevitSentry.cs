@@ -798,8 +798,14 @@ namespace CalreDex
                         }
                     }
 
-                    // If the load above did not start or did not produce a family, family is null
-                    // when this call is made.
+                    // A family that an earlier lookup loaded into the scratch project is not
+                    // loaded again, so it is taken from there.
+                    if (family == null)
+                        family = new FilteredElementCollector(localProjectDoc).OfClass(typeof(Family)).Cast<Family>()
+                            .FirstOrDefault(f => f.Name == familyItem.FamilyName);
+
+                    // If the load above did not start and no family was loaded before, family is
+                    // null when this call is made.
                     Autodesk.Revit.DB.Document familyDoc = localProjectDoc.EditFamily(family);
                     if (familyDoc != null)
                     {

@@ -326,10 +326,14 @@ namespace CalreDex
                 trans.Start("UpdateConnDesign");
 
                 // change the doc units, if necessary
-                if (newUnitType != formatOp.GetUnitTypeId())
+                bool unitsChanged = newUnitType != formatOp.GetUnitTypeId();
+                if (unitsChanged)
                 {
-                    // SetDataType will set the project units
+                    // the options are a copy, so they are set back into the project units
                     formatOp.SetUnitTypeId(newUnitType);
+                    Units units = revitDoc.GetUnits();
+                    units.SetFormatOptions(SpecTypeId.Length, formatOp);
+                    revitDoc.SetUnits(units);
                 }
 
                 // update fab setup
@@ -364,14 +368,18 @@ namespace CalreDex
                 if (!string.IsNullOrEmpty(m_fabSetupStr) || 
                     !string.IsNullOrEmpty(m_jobSetupStr))
                 {
-                    // The transaction is committed only when at least one setup string exists.
-                    // Otherwise it is disposed without a commit, and Revit rolls back the unit
-                    // change made above.
+                    // With at least one setup string, connection design is also told that the
+                    // import is finished. Otherwise the transaction is committed only for a unit
+                    // change.
                     trans.Commit();
                     cdu.Finish();
                     // Turns connection design back on after AddXmlToRevit turned it off for the
                     // member updates.
                     cdu.ConnDesignDisable = false;
+                }
+                else if (unitsChanged)
+                {
+                    trans.Commit();
                 }
             }
         }
@@ -692,8 +700,8 @@ namespace CalreDex
                         if (revitDoc.IsWorkshared)
                         {
                             // central model path
-                            revitProjFileStr = Path.GetFileName(
-                                revitDoc.GetWorksharingCentralModelPath().ToString());
+                            revitProjFileStr = Path.GetFileName(ModelPathUtils.ConvertModelPathToUserVisiblePath(
+                                revitDoc.GetWorksharingCentralModelPath()));
 
                             // check if open project is the central model
                             if (m_transferProjectStr != revitProjFileStr)

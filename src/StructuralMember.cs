@@ -180,6 +180,7 @@ namespace CalreDex
             MD5.TransformFinalBlock(encoded, 0, 8);
 
             Byte[] hashData = MD5.Hash;
+            MD5.Dispose();
 
             // Enumerate the data
             System.Text.StringBuilder strBuf = new StringBuilder();
@@ -215,6 +216,7 @@ namespace CalreDex
             MD5.TransformFinalBlock(final, 0, 2);
 
             Byte[] hashData = MD5.Hash;
+            MD5.Dispose();
 
             // Enumerate the data
             StringBuilder strBuf = new StringBuilder();

@@ -28,8 +28,8 @@ internal class Camber : ImportAtom
         if (para != null)
         {
             set_camber_to = XmlElement.XmlCamber;
-            // An empty parameter counts as zero camber; a non-numeric value throws.
-            var old_camber = string.IsNullOrEmpty(para.AsString()) ? 0.0 : double.Parse(para.AsString(), CultureInfo.InvariantCulture);
+            // An empty or non-numeric parameter counts as zero camber.
+            double.TryParse(para.AsString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var old_camber);
             description = string.Format(RevitRoundtrip.ElemCamberChanged, old_camber.ToString(), set_camber_to.ToString());
             has_changed = set_camber_to != old_camber;
         }
@@ -44,7 +44,7 @@ internal class Camber : ImportAtom
         if (HasChanged())
         {
             var para = Element.get_Parameter(BuiltInParameter.STRUCTURAL_CAMBER);
-            para.Set(set_camber_to.ToString());
+            para.Set(set_camber_to.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -200,7 +200,7 @@ internal class ColumnLevelAndOffset : ImportAtom
                 if (att_para == null)
                     throw new Exception(top ? "Unexpected condition, top offset is read only and top attachment offset is missing"
                                             : "Unexpected condition, base offset is read only and base attachment offset is missing");
-                set_offset(att_para, new_offset);
+                set_offset(att_para, attachment_offset);
             }
             else
             {

@@ -59,9 +59,9 @@ internal class Rotation : ImportAtom
             set_rotation_to = xmlRotation;
             description = string.Format(RevitRoundtrip.ElemRotationChanged, (para.AsDouble() * 180.0 / Math.PI).ToString(),
                 (newXmlRotation * 180.0 / Math.PI).ToString());
-            // Differences of whole turns are ignored by the modulo; example: 2*pi+0.005 leaves
-            // 0.005, under the 0.01 limit.
-            if (Math.Abs(diffInRotation % (Math.PI * 2.0)) > 0.01)
+            // Differences of whole turns are ignored by the remainder; example: 2*pi+0.005 and
+            // 2*pi-0.005 leave 0.005 and -0.005, under the 0.01 limit.
+            if (Math.Abs(Math.IEEERemainder(diffInRotation, Math.PI * 2.0)) > 0.01)
                 has_changed = true;
         }
     }

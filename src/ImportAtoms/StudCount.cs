@@ -26,8 +26,8 @@ internal class StudCount : ImportAtom
         if (para != null)
         {
             set_studCount_to = XmlElement.XmlStudCount;
-            // An empty parameter counts as zero studs; a non-numeric value throws.
-            var old_studCount = string.IsNullOrEmpty(para.AsString()) ? 0 : int.Parse(para.AsString());
+            // An empty or non-numeric parameter counts as zero studs.
+            int.TryParse(para.AsString(), out var old_studCount);
             description = string.Format(RevitRoundtrip.ElemStudCountChanged, old_studCount.ToString(), set_studCount_to.ToString());
             has_changed = set_studCount_to != old_studCount;
         }

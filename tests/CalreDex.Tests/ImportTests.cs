@@ -233,6 +233,14 @@ namespace CalreDex.Tests
             {
                 s.Open();
                 XmlDocument ack = Acknowledged(s);
+                using (Transaction t = new Transaction(s.Document, "Type"))
+                {
+                    // text a user typed counts as none
+                    t.Start();
+                    s.Document.GetElement(new ElementId(1017)).get_Parameter(BuiltInParameter.STRUCTURAL_NUMBER_OF_STUDS).Set("many");
+                    s.Document.GetElement(new ElementId(1017)).get_Parameter(BuiltInParameter.STRUCTURAL_CAMBER).Set("1/2");
+                    t.Commit();
+                }
                 int undoSteps = s.Document.GetUndoNames().Count;
                 string members = s.Host.Members();
                 var changes = new Dictionary<string, List<string>>();
@@ -288,9 +296,11 @@ namespace CalreDex.Tests
                 XmlElement made = NewMember(next, "W18X35", "Wide Flange", 180);
                 Set(made["Member"]["SectionSize"]["Dimensions"], "d=17.7 bf=6.0 tw=0.3 tf=0.425");
                 Member(next, 1018).SetAttribute("state", "deleted");
+                next.DocumentElement["Model"].SetAttribute("units", "metric");
                 var changes = new Dictionary<string, List<string>>();
                 var groups = new List<string>();
-                Assert.Equal(Result.Succeeded, Import(s, next, ChangeDialog(changes, groups, "OK")));
+                Assert.Equal(Result.Succeeded, Import(s, next, Message("Yes"), ChangeDialog(changes, groups, "OK")));
+                Assert.Equal(UnitTypeId.Centimeters, s.Document.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId());
 
                 Assert.Equal(new[] { RevitRoundtrip.Deleting, RevitRoundtrip.Adding }, groups.OrderBy(g => g == RevitRoundtrip.Adding));
                 Assert.Null(s.Document.GetElement(new ElementId(1018)));

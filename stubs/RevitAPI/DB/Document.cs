@@ -110,6 +110,12 @@ namespace Autodesk.Revit.DB
 
         public Units GetUnits() => m_units.Copy();
 
+        public void SetUnits(Units units)
+        {
+            EnsureModifiable();
+            m_units = units.Copy();
+        }
+
         public ModelPath GetWorksharingCentralModelPath()
         {
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
@@ -385,5 +391,10 @@ namespace Autodesk.Revit.DB
     public class ModelPath
     {
         public string CentralServerPath { get; }
+    }
+
+    public static class ModelPathUtils
+    {
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path.CentralServerPath;
     }
 }

@@ -572,6 +572,8 @@ namespace Autodesk.Revit.DB
             return new FormatOptions(UnitTypeId.General, 0.01);
         }
 
+        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) => m_options[specTypeId.TypeId] = options.Copy();
+
         internal Units Copy()
         {
             Units copy = new Units(UnitSystem.Imperial);
