@@ -33,7 +33,7 @@ namespace CalreDex
         PropertyInfo getProjectInfoStorage;
         MethodInfo callComputeConnectionHash;
         MethodInfo callMapAndComputeConnectionHash;
-        MethodInfo callSetupMtrllFileMapping;
+        MethodInfo callSetupMtrlFileMapping;
         MethodInfo callMemberChanged;
         MethodInfo callMemberOptionsChanged;
         MethodInfo callGetConnectionFor; 
@@ -92,7 +92,7 @@ namespace CalreDex
             this.m_hasConnDesign = true;
 
             // init to null
-            callSetupMtrllFileMapping = null;
+            callSetupMtrlFileMapping = null;
             callMemberChanged = null;
             callMemberOptionsChanged = null;
             callSetConnectionFor = null;
@@ -122,7 +122,7 @@ namespace CalreDex
             get
             {
                 return callCreateGradesMapping != null
-                    && callSetupMtrllFileMapping != null
+                    && callSetupMtrlFileMapping != null
                     && callMemberChanged != null
                     && callMemberOptionsChanged != null
                     && callGetConnectionFor != null
@@ -131,7 +131,6 @@ namespace CalreDex
                     && callDispose != null
                     && callDeletingMember != null
                     && setConnDesignDisable != null
-                    && callCreateGradesMapping != null
                     && callComputeConnectionHash != null
                     && callMapAndComputeConnectionHash != null
                     && objConnDesign != null
@@ -205,7 +204,7 @@ namespace CalreDex
         /// Returns an empty string when imports are off, and also when the method is missing or its
         /// result is not a string.
         /// </summary>
-        internal string GetLockablsFor(Element e, int end)
+        internal string GetConnectionFor(Element e, int end)
         {
             if (!ImportConnections) return "";
             if (!m_ready) throw new ConnDesignUpdateCallOrderException();
@@ -277,7 +276,7 @@ namespace CalreDex
                     // every instance call then has no target.
                     objConnDesign = constructor.Invoke(new object[] { revitDoc }) as IDisposable;
 
-                    callSetupMtrllFileMapping = RevitSentry.ConnDesignClass.GetMethod("SetupMtrlFileMapping", new Type[] { typeof(Dictionary<int, string>) });
+                    callSetupMtrlFileMapping = RevitSentry.ConnDesignClass.GetMethod("SetupMtrlFileMapping", new Type[] { typeof(Dictionary<int, string>) });
                     callMemberChanged = RevitSentry.ConnDesignClass.GetMethod("MemberChanged", new Type[] { typeof(Element) });
                     callMemberOptionsChanged = RevitSentry.ConnDesignClass.GetMethod("MemberOptionsChanged", new Type[] { typeof(Element) });
                     callGetConnectionFor = RevitSentry.ConnDesignClass.GetMethod("GetConnectionFor", new Type[] { typeof(Element), typeof(int) });
@@ -446,9 +445,9 @@ namespace CalreDex
                 callCreateGradesMapping.Invoke(objConnDesign, new object[] { gradeMappings, inTransaction });
             }
 
-            if( callSetupMtrllFileMapping != null )
+            if( callSetupMtrlFileMapping != null )
             {
-                callSetupMtrllFileMapping.Invoke(objConnDesign, new object[] { mtrlFileMappings });
+                callSetupMtrlFileMapping.Invoke(objConnDesign, new object[] { mtrlFileMappings });
             }
         }
 
@@ -472,13 +471,13 @@ namespace CalreDex
             }
         }
 
-        internal bool IsCmpatibleForImport(string sds2_version)
+        internal bool IsCompatibleForImport(string sds2_version)
         {
             if (!ImportConnections) return false;
             return (callIsCompatibleForImport != null && (bool)callIsCompatibleForImport.Invoke(objConnDesign, new object[] { sds2_version }));
         }
 
-        internal bool IsCmpatibleForImport(int major)
+        internal bool IsCompatibleForImport(int major)
         {
             if (!ImportConnections) return false;
             return (callIsCompatibleForImport2 != null && (bool)callIsCompatibleForImport2.Invoke(objConnDesign, new object[] { major }));

@@ -240,7 +240,7 @@ namespace CalreDex
                 connDesignAvailable = cdu.ConnDesignAvailable;
                 // Compares the SDS2 version read from the header with the connection design import
                 // version.
-                exportConnValid = cdu.IsCmpatibleForImport(m_shd.m_version);
+                exportConnValid = cdu.IsCompatibleForImport(m_shd.m_version);
             }
 
             // check if the CD version and the roundtrip version are the same
