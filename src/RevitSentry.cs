@@ -1238,7 +1238,6 @@ namespace CalreDex
             {
                 return ConnDesignClass != null;
             }
-            private set { }
         }
 
         internal static Type ConnDesignClass
@@ -1265,7 +1264,6 @@ namespace CalreDex
 
                 return s_ConnDesignClass;
             }
-            private set { }
         }
 
         public static void AddElementSet(Autodesk.Revit.DB.Document revitDoc, ICollection<ElementId> addedElemSet)
@@ -1362,7 +1360,7 @@ namespace CalreDex
                 return Result.Failed;
             }
 
-            string m_path = Assembly.GetExecutingAssembly().Location;
+            string assemblyPath = Assembly.GetExecutingAssembly().Location;
             try
             {
                 // CreateRibbonTab throws ArgumentException if the tab already exists, for example
@@ -1379,50 +1377,50 @@ namespace CalreDex
 
             PushButton exportModifiedButton = exportToSDS2Button.AddPushButton(new PushButtonData("ExportAllModifiedToSDS2",                    //  Internal ID
                                                                                                         RevitRoundtrip.AllModifiedStructuralElements,   //  UI Text
-                                                                                                        m_path,                                         //  path to the assebly containing command
+                                                                                                        assemblyPath,                                   //  path to the assembly containing command
                                                                                                         "CalreDex.RevitExportAllModified"));        //  Command class
             exportModifiedButton.AvailabilityClassName = "CalreDex.RevitExportAllAccessibilityCheck";
             exportModifiedButton.ToolTip = RevitRoundtrip.ExportModifiedToolTip;
 
             PushButton exportSelectedModifiedButton = exportToSDS2Button.AddPushButton(new PushButtonData("ExportSelectedModifiedToSDS2",     //  Internal ID
                                                                                                             RevitRoundtrip.SelectedModifiedStructuralElements, //  UI Text
-                                                                                                            m_path,                                       //  path to the assebly containing command
+                                                                                                            assemblyPath,                                 //  path to the assembly containing command
                                                                                                             "CalreDex.RevitExportSelectedModified"));    //  Command class
             exportSelectedModifiedButton.AvailabilityClassName = "CalreDex.RevitExportSelectedAccessibilityCheck";
             exportSelectedModifiedButton.ToolTip = RevitRoundtrip.ExportSelectedModifiedToolTip;
 
             PushButton exportAllButton = exportToSDS2Button.AddPushButton(new PushButtonData("ExportAllToSDS2", 
                                                            RevitRoundtrip.AllStructuralElements, 
-                                                           m_path, 
+                                                           assemblyPath, 
                                                            "CalreDex.RevitExportAll"));
             exportAllButton.AvailabilityClassName = "CalreDex.RevitExportAllAccessibilityCheck";
             exportAllButton.ToolTip = RevitRoundtrip.ExportAllToolTip;
 
             PushButton exportSelectedButton = exportToSDS2Button.AddPushButton(new PushButtonData("ExportSelectedToSDS2",
                                                             RevitRoundtrip.SelectedStructuralElements,
-                                                            m_path,
+                                                            assemblyPath,
                                                             "CalreDex.RevitExportSelected"));
             exportSelectedButton.AvailabilityClassName = "CalreDex.RevitExportSelectedAccessibilityCheck";
             exportSelectedButton.ToolTip = RevitRoundtrip.ExportSelectToolTip;
 
             PushButton exportResetButton = exportToSDS2Button.AddPushButton(new PushButtonData("ExportAllResetToSDS2",
                                                             RevitRoundtrip.AllStructuralElementsToNewJob,
-                                                            m_path,
+                                                            assemblyPath,
                                                             "CalreDex.RevitExportAllReset"));
             exportResetButton.AvailabilityClassName = "CalreDex.RevitExportAllAccessibilityCheck";
             exportResetButton.ToolTip = RevitRoundtrip.ExportResetToolTip;
 
             if (GitVersion.ShowGitVersionInfo)
             {
-                PushButton aboutButton = exportToSDS2Button.AddPushButton(new PushButtonData("About",  //  Internal ID
-                                                                                                "About", //  UI Text
-                                                                                                m_path, //  path to the assebly containing command
-                                                                                                "CalreDex.RevitAbout"));         //  Command class
+                exportToSDS2Button.AddPushButton(new PushButtonData("About",  //  Internal ID
+                                                                    "About", //  UI Text
+                                                                    assemblyPath, //  path to the assembly containing command
+                                                                    "CalreDex.RevitAbout"));         //  Command class
             }
 
             PushButton importFromSDS2Button = panel.AddItem(new PushButtonData("ImportAllToSDS2",
                                                             RevitRoundtrip.SdsToRevit,
-                                                            m_path,
+                                                            assemblyPath,
                                                             "CalreDex.RevitImport")) as PushButton;
             importFromSDS2Button.LargeImage = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/CalreDex;component/Resources/SyncFromSDS2.png"));
             importFromSDS2Button.Image = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/CalreDex;component/Resources/SyncFromSDS2_16x16.png"));
@@ -1431,7 +1429,7 @@ namespace CalreDex
 
             PushButton materialSetupButton = panel.AddItem(new PushButtonData("SetupMtrlMapping",
                                                              RevitRoundtrip.SetupMaterials,
-                                                            m_path,
+                                                            assemblyPath,
                                                              "CalreDex.RevitMtrlSetup")) as PushButton;
             materialSetupButton.LargeImage = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/CalreDex;component/Resources/Options_32.png"));
             materialSetupButton.Image = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/CalreDex;component/Resources/Options_16.png"));
@@ -1474,14 +1472,14 @@ namespace CalreDex
 
         public static void SetupConnectionRoundTripParms(Autodesk.Revit.DB.Document revitDoc)
         {
-            set_s_curSds2DocParms(revitDoc);
+            SetCurSds2DocParms(revitDoc);
 
             s_curSds2DocParms.ddSharedParms.SetupConnectionRoundTripParms(revitDoc);
         }
 
         public static void AddTransEntry(Autodesk.Revit.DB.Document revitDoc, string TransName, bool useConnDesign)
         {
-            set_s_curSds2DocParms(revitDoc);
+            SetCurSds2DocParms(revitDoc);
 
             s_curSds2DocParms.AddTransEntry(revitDoc, TransName);
         }
@@ -1491,7 +1489,7 @@ namespace CalreDex
         /// is empty. Every lookup in this class has to use the same rule, or the same document ends
         /// up under two keys.
         /// </summary>
-        private static void set_s_curSds2DocParms(Autodesk.Revit.DB.Document revitDoc)
+        private static void SetCurSds2DocParms(Autodesk.Revit.DB.Document revitDoc)
         {
             //  Setup ExternalResourceMap for document
             string uniqueId = revitDoc.ProjectInformation.UniqueId;
@@ -1586,7 +1584,7 @@ namespace CalreDex
             {
                 // The reset is only offered when the current tracking data belongs to this
                 // document, so another document's map is never cleared.
-                if ((object)s_curSds2DocParms == (object)s_Sds2DocParms[uniqueId])
+                if (s_curSds2DocParms == s_Sds2DocParms[uniqueId])
                 {
                     TaskDialogResult dlgResponse = TaskDialog.Show(RevitRoundtrip.ResetRoundtripping,
                                                                     RevitRoundtrip.ResetRoundtripQuestion,
@@ -1619,7 +1617,7 @@ namespace CalreDex
             // updater is removed and the document entry is forgotten.
             if (s_Sds2DocParms.ContainsKey(uniqueId) == true)
             {
-                if ((object)s_curSds2DocParms == (object)s_Sds2DocParms[uniqueId])
+                if (s_curSds2DocParms == s_Sds2DocParms[uniqueId])
                 {
                     bool isEmpty;
                     s_curSds2DocParms.RollbackTransEntry(TransName, out isEmpty);
@@ -1899,7 +1897,7 @@ namespace CalreDex
                     {
                         // The current pointer is cleared before the entry is removed, so it never
                         // refers to data that is no longer tracked.
-                        if ((object)s_curSds2DocParms == (object)mapEntry.Value)
+                        if (s_curSds2DocParms == mapEntry.Value)
                         {
                             s_curSds2DocParms = null;
                         }
