@@ -25,16 +25,16 @@ namespace CalreDex
         {
             FilteredElementCollector collector = new FilteredElementCollector(revitDoc);
             collector.OfClass(typeof(Level));
-            Level member = null;
+            Level bestLevel = null;
             foreach (Level level in collector)
             {
                 double deltaElev = Math.Abs(elev - level.Elevation);
-                if (deltaElev < res && (member == null || deltaElev < Math.Abs(elev - member.Elevation)))
+                if (deltaElev < res && (bestLevel == null || deltaElev < Math.Abs(elev - bestLevel.Elevation)))
                 {
-                    member = level;
+                    bestLevel = level;
                 }
             }
-            return member;
+            return bestLevel;
         }
 
         /// <summary>
@@ -749,11 +749,11 @@ namespace CalreDex
                 XYZ endPt = locCr.Curve.GetEndPoint(1);
                 XYZ dirVector = endPt - startPt;
 
-                bool haxisVector = Math.Abs(dirVector.X) < 0.0001 && Math.Abs(dirVector.Y) < 0.0001;
+                bool isVertical = Math.Abs(dirVector.X) < 0.0001 && Math.Abs(dirVector.Y) < 0.0001;
 
                 // A brace whose direction has no horizontal component (within 0.0001) is treated
                 // like a column when measuring cross rotation.
-                bool isColumn = (member.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Brace && haxisVector)
+                bool isColumn = (member.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Brace && isVertical)
                     || member.StructuralType == Autodesk.Revit.DB.Structure.StructuralType.Column;
 
                 // Columns subtract π/2 so their zero rotation matches that of beams.
@@ -1107,7 +1107,6 @@ namespace CalreDex
             FilteredElementCollector collector = new FilteredElementCollector(revitDoc);
             collector.OfCategory(BuiltInCategory.OST_Materials);
             IList<Element> mtrlElems = collector.ToElements();
-            List<Material> mtrlList = new List<Autodesk.Revit.DB.Material>();
             foreach (Element e in mtrlElems)
             {
                 Material mtrl = e as Material;
