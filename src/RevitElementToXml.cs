@@ -230,34 +230,34 @@ namespace CalreDex
             Autodesk.Revit.DB.ProjectInfo projInfo = revitDoc.ProjectInformation;
 
             XmlElement addressEl = xmlDoc.CreateElement("Address");
-            XmlText addressText = xmlDoc.CreateTextNode(projInfo.Address);
+            XmlText textNode = xmlDoc.CreateTextNode(projInfo.Address);
             projInfoNode.AppendChild(addressEl);
-            projInfoNode.LastChild.AppendChild(addressText);
+            projInfoNode.LastChild.AppendChild(textNode);
 
             addressEl = xmlDoc.CreateElement("ClientName");
-            addressText = xmlDoc.CreateTextNode(projInfo.ClientName);
+            textNode = xmlDoc.CreateTextNode(projInfo.ClientName);
             projInfoNode.AppendChild(addressEl);
-            projInfoNode.LastChild.AppendChild(addressText);
+            projInfoNode.LastChild.AppendChild(textNode);
 
             addressEl = xmlDoc.CreateElement("Name");
-            addressText = xmlDoc.CreateTextNode(projInfo.Name);
+            textNode = xmlDoc.CreateTextNode(projInfo.Name);
             projInfoNode.AppendChild(addressEl);
-            projInfoNode.LastChild.AppendChild(addressText);
+            projInfoNode.LastChild.AppendChild(textNode);
 
             addressEl = xmlDoc.CreateElement("IssueDate");
-            addressText = xmlDoc.CreateTextNode(projInfo.IssueDate);
+            textNode = xmlDoc.CreateTextNode(projInfo.IssueDate);
             projInfoNode.AppendChild(addressEl);
-            projInfoNode.LastChild.AppendChild(addressText);
+            projInfoNode.LastChild.AppendChild(textNode);
 
             addressEl = xmlDoc.CreateElement("Status");
-            addressText = xmlDoc.CreateTextNode(projInfo.Status);
+            textNode = xmlDoc.CreateTextNode(projInfo.Status);
             projInfoNode.AppendChild(addressEl);
-            projInfoNode.LastChild.AppendChild(addressText);
+            projInfoNode.LastChild.AppendChild(textNode);
 
             XmlElement seqEl = xmlDoc.CreateElement("Sequence");
-            addressText = xmlDoc.CreateTextNode(RevitSentry.CurSequence.ToString(CultureInfo.InvariantCulture));
+            textNode = xmlDoc.CreateTextNode(RevitSentry.CurSequence.ToString(CultureInfo.InvariantCulture));
             revitNode.AppendChild(seqEl);
-            revitNode.LastChild.AppendChild(addressText);
+            revitNode.LastChild.AppendChild(textNode);
 
             XmlElement connDesignEl = xmlDoc.CreateElement("ConnDesign");
             connDesignEl.SetAttribute("version", 4.ToString(CultureInfo.InvariantCulture));
@@ -270,28 +270,28 @@ namespace CalreDex
             sds2El.SetAttribute("data_version", sds2DataVersion);
             XmlNode sds2Node = xmlRevitIntEl.AppendChild(sds2El);
 
-            XmlElement jobNakedEl = xmlDoc.CreateElement("Project");
-            XmlNode jobNakedNode = sds2Node.AppendChild(jobNakedEl);
+            XmlElement projectEl = xmlDoc.CreateElement("Project");
+            XmlNode projectNode = sds2Node.AppendChild(projectEl);
 
             XmlElement jobEl = xmlDoc.CreateElement("Job");
-            addressText = xmlDoc.CreateTextNode(RevitSentry.Sds2HeaderParms.m_job);
-            jobNakedNode.AppendChild(jobEl);
-            jobNakedNode.LastChild.AppendChild(addressText);
+            textNode = xmlDoc.CreateTextNode(RevitSentry.Sds2HeaderParms.m_job);
+            projectNode.AppendChild(jobEl);
+            projectNode.LastChild.AppendChild(textNode);
 
             XmlElement fabEl = xmlDoc.CreateElement("Fab");
-            addressText = xmlDoc.CreateTextNode(RevitSentry.Sds2HeaderParms.m_fab);
-            jobNakedNode.AppendChild(fabEl);
-            jobNakedNode.LastChild.AppendChild(addressText);
+            textNode = xmlDoc.CreateTextNode(RevitSentry.Sds2HeaderParms.m_fab);
+            projectNode.AppendChild(fabEl);
+            projectNode.LastChild.AppendChild(textNode);
 
             XmlElement jfSeqEl = xmlDoc.CreateElement("Sequence");
-            addressText = xmlDoc.CreateTextNode(RevitSentry.Sds2HeaderParms.m_sequence.ToString(CultureInfo.InvariantCulture));
+            textNode = xmlDoc.CreateTextNode(RevitSentry.Sds2HeaderParms.m_sequence.ToString(CultureInfo.InvariantCulture));
             sds2Node.AppendChild(jfSeqEl);
-            sds2Node.LastChild.AppendChild(addressText);
+            sds2Node.LastChild.AppendChild(textNode);
 
             XmlElement timeEl = xmlDoc.CreateElement("Timestamp");
-            addressText = xmlDoc.CreateTextNode(DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
+            textNode = xmlDoc.CreateTextNode(DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
             xmlRevitIntEl.AppendChild(timeEl);
-            xmlRevitIntEl.LastChild.AppendChild(addressText);
+            xmlRevitIntEl.LastChild.AppendChild(textNode);
 
             // export Job and Fab Setup Options to XML
             ExportJobFabSetup(revitDoc, xmlDoc, xmlRevitIntEl, cdp);
@@ -305,12 +305,12 @@ namespace CalreDex
             foreach (Phase phase in phaseArray)
             {
                 XmlElement phaseEl = xmlDoc.CreateElement("Phase");
-                addressText = xmlDoc.CreateTextNode(phase.Name);
+                textNode = xmlDoc.CreateTextNode(phase.Name);
                 phaseGuid = xmlDoc.CreateAttribute("GUID");
                 phaseGuid.Value = phase.UniqueId;
                 phaseEl.Attributes.Append(phaseGuid);
                 phasesNode.AppendChild(phaseEl);
-                phasesNode.LastChild.AppendChild(addressText);
+                phasesNode.LastChild.AppendChild(textNode);
             }
 
             // Material and grade lists are written only when connection design supplied an SDS2
@@ -678,7 +678,7 @@ namespace CalreDex
         /// with the hash computed from the member options string and that end's part number;
         /// returns 0 when the end's sequence parameter is missing.
         /// </summary>
-        private static int GetConnSequence(Autodesk.Revit.DB.Document revitDoc, FamilyInstance member, string memOpStr, ConnDesignPull cdd, EndDef end)
+        private static int GetConnSequence(Autodesk.Revit.DB.Document revitDoc, FamilyInstance member, string memOpStr, ConnDesignPull cdp, EndDef end)
         {
             DDChangeState changeState = DDChangeState.None;
 
@@ -694,7 +694,7 @@ namespace CalreDex
                 partNumStr = partParam.AsString();
 
             // Index 0 selects the left end and 1 the right end, matching the EndDef values.
-            string genHash = cdd.ComputeConnectionHash(memOpStr, partNumStr, end == EndDef.Left ? 0 : 1);
+            string genHash = cdp.ComputeConnectionHash(memOpStr, partNumStr, end == EndDef.Left ? 0 : 1);
 
             // compare generated hash against the stored value
             Parameter hashParam = member.get_Parameter(end == EndDef.Left ? RevitSentry.DormeNexParms.ConnLeftHashDef : RevitSentry.DormeNexParms.ConnRightHashDef);
@@ -731,7 +731,7 @@ namespace CalreDex
         /// Returns Failed when there are no candidates or nothing was written, Cancelled when the
         /// progress form is cancelled, otherwise Succeeded.
         /// </summary>
-        private static Result BuildMemberXml(UIDocument uiRevitDoc, XmlDocument xmlDoc, XmlNode modelNode, bool useSelected, bool includeConnDesign, bool useUnmodified, ConnDesignPull cdd)
+        private static Result BuildMemberXml(UIDocument uiRevitDoc, XmlDocument xmlDoc, XmlNode modelNode, bool useSelected, bool includeConnDesign, bool useUnmodified, ConnDesignPull cdp)
         {
             // get all Structural Members
             FilteredElementCollector filter = StructuralMember.GetStructuralFilter(uiRevitDoc.Document);
@@ -748,7 +748,7 @@ namespace CalreDex
 
             // The progress form is not hidden on the cancel return paths.
             ProgressForm progressForm = new ProgressForm(totalCount);
-            progressForm.Label = string.Format(RevitRoundtrip.ElemTransferToSds2, adjustedCount.ToString()); ;
+            progressForm.Label = string.Format(RevitRoundtrip.ElemTransferToSds2, adjustedCount.ToString());
             progressForm.ShowModeless();
 
             var uiSelIds = uiRevitDoc.Selection.GetElementIds();
@@ -793,9 +793,9 @@ namespace CalreDex
                 int connRightSeq = 0;
                 if (includeConnDesign && !isLineType)
                 {
-                    string memOpStr = cdd.GetData<string>(familyInstance, "MemberOptions", null);
-                    connLeftSeq = GetConnSequence(uiRevitDoc.Document, familyInstance, memOpStr, cdd, EndDef.Left);
-                    connRightSeq = GetConnSequence(uiRevitDoc.Document, familyInstance, memOpStr, cdd, EndDef.Right);
+                    string memOpStr = cdp.GetData<string>(familyInstance, "MemberOptions", null);
+                    connLeftSeq = GetConnSequence(uiRevitDoc.Document, familyInstance, memOpStr, cdp, EndDef.Left);
+                    connRightSeq = GetConnSequence(uiRevitDoc.Document, familyInstance, memOpStr, cdp, EndDef.Right);
                 }
 
                 // determine if the member is unmodified and skip if not using unmodified
@@ -825,9 +825,9 @@ namespace CalreDex
                 }
 
                 XmlElement elementEl = xmlDoc.CreateElement("Element");
-                XmlAttribute assemblyXmlName = xmlDoc.CreateAttribute("type");
-                assemblyXmlName.Value = "member";
-                elementEl.Attributes.Append(assemblyXmlName);
+                XmlAttribute typeAttr = xmlDoc.CreateAttribute("type");
+                typeAttr.Value = "member";
+                elementEl.Attributes.Append(typeAttr);
 
                 XmlAttribute memberStateAttr = xmlDoc.CreateAttribute("state");
                 switch (memberState)
@@ -961,9 +961,9 @@ namespace CalreDex
                         workPointNode.AppendChild(centerPtEl);
 
                         // True when all three points share the same Z within 0.001, i.e. the arc
-                        // lies in a horizontal plane, despite the variable name.
-                        bool isVerticalArc = (Math.Abs(startPt.Z - midPt.Z) < 0.001 &&
-                                              Math.Abs(endPt.Z - midPt.Z) < 0.001);
+                        // lies in a horizontal plane.
+                        bool isHorizontalArc = (Math.Abs(startPt.Z - midPt.Z) < 0.001 &&
+                                                Math.Abs(endPt.Z - midPt.Z) < 0.001);
 
                         // Determine the arc's rotation
                         Parameter rollAngle = familyInstance.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.STRUCTURAL_BEND_DIR_ANGLE);
@@ -976,7 +976,7 @@ namespace CalreDex
                                           Math.Abs((testForWeakAxis - Math.PI)) < 0.001;
 
                         // Determine from the rotation if we need a rolltype
-                        if ((!isVerticalArc && isWeakAxis) || (isVerticalArc && !isWeakAxis))
+                        if ((!isHorizontalArc && isWeakAxis) || (isHorizontalArc && !isWeakAxis))
                         {
                             XmlElement rolltypeEl = xmlDoc.CreateElement("RollType");
                             XmlText rolltypeText = xmlDoc.CreateTextNode("Strong");
@@ -1187,7 +1187,7 @@ namespace CalreDex
                         // Member options
                         if (connLeftRose || connRightRose || useUnmodified || memberState == DDChangeState.Added)
                         {
-                            string memOpStr = cdd.GetData<string>(familyInstance, "MemberOptions", null);
+                            string memOpStr = cdp.GetData<string>(familyInstance, "MemberOptions", null);
                             if (!string.IsNullOrEmpty(memOpStr))
                             {
                                 XmlElement memOpEl = xmlDoc.CreateElement("MemberOptions");
@@ -1207,7 +1207,7 @@ namespace CalreDex
                         // Left Connection
                         if (connLeftRose || useUnmodified || memberState == DDChangeState.Added)
                         {
-                            string connLeftStr = cdd.GetConnectionFor(familyInstance, 0);
+                            string connLeftStr = cdp.GetConnectionFor(familyInstance, 0);
                             if (!string.IsNullOrEmpty(connLeftStr))
                             {
                                 XmlElement connLeftEl = xmlDoc.CreateElement("ConnectionLeft");
@@ -1226,7 +1226,7 @@ namespace CalreDex
                         // Right Connection
                         if (connRightRose || useUnmodified || memberState == DDChangeState.Added)
                         {
-                            string connRightStr = cdd.GetConnectionFor(familyInstance, 1);
+                            string connRightStr = cdp.GetConnectionFor(familyInstance, 1);
                             if (!string.IsNullOrEmpty(connRightStr))
                             {
                                 XmlElement connRightEl = xmlDoc.CreateElement("ConnectionRight");
@@ -1266,9 +1266,9 @@ namespace CalreDex
                 progressForm.Label = string.Format(RevitRoundtrip.ElemTransferToSds2, adjustedCount.ToString());
 
                 XmlElement deleteEl = xmlDoc.CreateElement("Element");
-                XmlAttribute assemblyXmlName = xmlDoc.CreateAttribute("type");
-                assemblyXmlName.Value = "member";
-                deleteEl.Attributes.Append(assemblyXmlName);
+                XmlAttribute typeAttr = xmlDoc.CreateAttribute("type");
+                typeAttr.Value = "member";
+                deleteEl.Attributes.Append(typeAttr);
 
                 XmlAttribute deleteState = xmlDoc.CreateAttribute("state");
                 deleteState.Value = "deleted";
