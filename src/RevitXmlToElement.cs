@@ -340,14 +340,14 @@ namespace CalreDex
                 if (!string.IsNullOrEmpty(m_fabSetupStr))
                 {
                     cdu.SetData<string>(revitDoc, DDElements.DDFabSetup, m_fabSetupStr);
-                    Parameter pramSetup = revitDoc.ProjectInformation.get_Parameter(
+                    Parameter hashParam = revitDoc.ProjectInformation.get_Parameter(
                         RevitSentry.DormeNexParms.Sds2FsetupHash);
-                    if (pramSetup != null)
+                    if (hashParam != null)
                     {
                         string setupStr = RevitElementToXml.ReduceFabSetupString(m_fabSetupStr);
                         // Stores a hash of the reduced setup string, so later changes to the setup
                         // can be found by comparing hashes.
-                        pramSetup.Set(StructuralMember.GenerateHash(setupStr));
+                        hashParam.Set(StructuralMember.GenerateHash(setupStr));
                     }
                 }
 
@@ -355,12 +355,12 @@ namespace CalreDex
                 if (!string.IsNullOrEmpty(m_jobSetupStr))
                 {
                     cdu.SetData<string>(revitDoc, DDElements.DDJobSetup, m_jobSetupStr);
-                    Parameter pramSetup = revitDoc.ProjectInformation.get_Parameter(
+                    Parameter hashParam = revitDoc.ProjectInformation.get_Parameter(
                         RevitSentry.DormeNexParms.Sds2JsetupHash);
-                    if (pramSetup != null)
+                    if (hashParam != null)
                     {
                         string setupStr = RevitElementToXml.ReduceJobSetupString(m_jobSetupStr);
-                        pramSetup.Set(StructuralMember.GenerateHash(setupStr));
+                        hashParam.Set(StructuralMember.GenerateHash(setupStr));
                     }
                 }
 
@@ -567,18 +567,18 @@ namespace CalreDex
                             }
 
                             string transName = "Importing section size: " + ddXmlElem.SectionSize;
-                            using (Transaction trans1 = new Transaction(revitDoc, transName))
+                            using (Transaction elemTrans = new Transaction(revitDoc, transName))
                             {
-                                // UpdateElement may start trans1 itself, so whether it is open is
-                                // checked before committing or rolling back.
-                                if (ddXmlElem.UpdateElement(revitDoc, m_shd.m_revitSequence, cdu, trans1))
+                                // UpdateElement may start elemTrans itself, so whether it is open
+                                // is checked before committing or rolling back.
+                                if (ddXmlElem.UpdateElement(revitDoc, m_shd.m_revitSequence, cdu, elemTrans))
                                 {
-                                    if (trans1.HasStarted() && trans1.Commit() == TransactionStatus.Committed)
+                                    if (elemTrans.HasStarted() && elemTrans.Commit() == TransactionStatus.Committed)
                                         elementsAdded = true;
                                 }
                                 else
                                 {
-                                    if (trans1.HasStarted()) trans1.RollBack();
+                                    if (elemTrans.HasStarted()) elemTrans.RollBack();
                                 }
                             }
                         }
