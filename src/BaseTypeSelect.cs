@@ -319,10 +319,10 @@ namespace CalreDex {
 		  }
 		  if (null != family) {
 		     if (StructuralMaterialType.Steel == family.StructuralMaterialType) {
-			// Only steel families count, and only in one of two categories; the first id marks the
-			// family as column-based, and it is stored with each base item.
-			bool isColumnBased = (-2001330 == family.FamilyCategory.Id.IntegerValue);
-			if (isColumnBased || -2001320 == family.FamilyCategory.Id.IntegerValue) {
+			// Only steel families count, and only in one of two categories; the column category
+			// marks the family as column-based, and it is stored with each base item.
+			bool isColumnBased = ((int)BuiltInCategory.OST_StructuralColumns == family.FamilyCategory.Id.IntegerValue);
+			if (isColumnBased || (int)BuiltInCategory.OST_StructuralFraming == family.FamilyCategory.Id.IntegerValue) {
 			   var typeIds = family.GetFamilySymbolIds();
 			   if (0 < typeIds.Count) {
 			      // A file name can differ from the family name inside it, so the lookup is
