@@ -39,7 +39,7 @@ namespace CalreDex
             // shown as 308. A count above maxCount, or below zero, gives a value outside
             // Minimum/Maximum, which ProgressBar rejects; maxCount of zero divides to infinity or
             // NaN.
-            int pct = (int)((double)(count) / (double)(m_maxCount) * 1000.0 + 0.5);
+            int pct = (int)((double)count / m_maxCount * 1000.0 + 0.5);
             ddProgressBar.Value = pct;
             ddProgressBar.Refresh();
             // Pumps pending messages so the bar repaints and a Cancel click can set the flag while

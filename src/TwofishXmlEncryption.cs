@@ -138,7 +138,7 @@ namespace CalreDex
             {
                 // Each byte read is a single ASCII Base64 character, so a 72-byte chunk gives a
                 // 72-character line.
-                const int nBytes = 72 * 1;
+                const int nBytes = 72;
                 var b72Bytes = new byte[nBytes];
                 var numRead = encoded_text.Read(b72Bytes, 0, nBytes);
                 totalBytesRead += numRead;
