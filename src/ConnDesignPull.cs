@@ -8,8 +8,8 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 namespace CalreDex
 {
     /// <summary>
-    /// All functionality with ConnectionDesignRevit.dll is isolated to this class, which is
-    /// loaded through RevitSentry.
+    /// All functionality with DormeNex.dll is isolated to this class, which is loaded through
+    /// RevitSentry.
     /// </summary>
     class ConnDesignPull : IDisposable
     {
@@ -35,7 +35,7 @@ namespace CalreDex
         MethodInfo callDocumentIsReady;
 
         /// <summary>
-        /// Load ConnectionDesignRevit class and all its methods on initialization.
+        /// Load the DormeNex class and all its methods on initialization.
         /// </summary>
         /// <param name="revitDoc"></param>
         internal ConnDesignPull(Document revitDoc)
