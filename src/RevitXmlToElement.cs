@@ -733,7 +733,7 @@ namespace CalreDex
 
             // temporary XML nodes for looking into nodes
             XmlNode xmlNodeSequence = null;
-            XmlNode xmlSequence = null;
+            XmlNode xmlTextNode = null;
 
             // Revit sequence and header data
             xmlNodeSequence = xmlRevitNode.SelectSingleNode("Sequence");
@@ -741,10 +741,10 @@ namespace CalreDex
                 throw new InvalidTransferFileException();
 
             // trap sequence errors
-            xmlSequence = xmlNodeSequence.FirstChild;
+            xmlTextNode = xmlNodeSequence.FirstChild;
             // The Sequence node must have a text child holding an unsigned integer. Empty or
             // negative text throws.
-            uint docSequence = uint.Parse(xmlSequence.Value,
+            uint docSequence = uint.Parse(xmlTextNode.Value,
                 System.Globalization.CultureInfo.InvariantCulture);
             // A sequence of 0 skips both checks. Otherwise the file must be newer than the value
             // already held in m_shd.
@@ -778,8 +778,8 @@ namespace CalreDex
             XmlNode xmlJobNode = xmlSDS2ProjNode.SelectSingleNode("Job");
             if (xmlJobNode == null)
                 throw new InvalidTransferFileException();
-            xmlSequence = xmlJobNode.FirstChild;
-            m_shd.m_job = xmlSequence.Value;
+            xmlTextNode = xmlJobNode.FirstChild;
+            m_shd.m_job = xmlTextNode.Value;
             if (string.IsNullOrEmpty(m_shd.m_job))
                 throw new InvalidTransferFileException();
 
@@ -788,8 +788,8 @@ namespace CalreDex
             XmlNode xmlFabNode = xmlSDS2ProjNode.SelectSingleNode("Fab");
             if (xmlFabNode == null)
                 throw new InvalidTransferFileException();
-            xmlSequence = xmlFabNode.FirstChild;
-            m_shd.m_fab = xmlSequence.Value;
+            xmlTextNode = xmlFabNode.FirstChild;
+            m_shd.m_fab = xmlTextNode.Value;
 
             // The job check runs only when header data is already saved for this document. If the
             // saved job is empty, the user is asked to link the document to the file's job, and No
@@ -825,8 +825,8 @@ namespace CalreDex
                 throw new InvalidTransferFileException();
 
             // trap sequence errors
-            xmlSequence = xmlNodeSequence.FirstChild;
-            uint sdsSequence = uint.Parse(xmlSequence.Value,
+            xmlTextNode = xmlNodeSequence.FirstChild;
+            uint sdsSequence = uint.Parse(xmlTextNode.Value,
                 System.Globalization.CultureInfo.InvariantCulture);
             if (sdsSequence > 0 && sdsSequence <= m_shd.m_sequence)
                 return ImportStatus.SequenceMismatch;
@@ -842,10 +842,10 @@ namespace CalreDex
             XmlNode xmlTimeStampNode = xmlSDS2Node.NextSibling;
             if (xmlTimeStampNode == null || xmlTimeStampNode.Name != "Timestamp")
                 throw new InvalidTransferFileException();
-            xmlSequence = xmlTimeStampNode.FirstChild;
+            xmlTextNode = xmlTimeStampNode.FirstChild;
             // RoundtripKind keeps the "Z" or offset of the stamp, so the date compared in the
             // member tree has its original kind.
-            m_shd.m_exportDate = DateTime.Parse(xmlSequence.Value, null,
+            m_shd.m_exportDate = DateTime.Parse(xmlTextNode.Value, null,
                 DateTimeStyles.RoundtripKind);
 
             // grab setup string
@@ -870,10 +870,10 @@ namespace CalreDex
                      || RevitSentry.Sds2HeaderParms == null
                      || fabSequence > RevitSentry.Sds2HeaderParms.m_sequence)
                     {
-                        xmlSequence = xmlFabSetup.FirstChild;
-                        if (xmlSequence != null)
+                        xmlTextNode = xmlFabSetup.FirstChild;
+                        if (xmlTextNode != null)
                             m_fabSetupStr = Encoding.UTF8.GetString(
-                                Convert.FromBase64String(xmlSequence.Value));
+                                Convert.FromBase64String(xmlTextNode.Value));
                     }
                 }
 
@@ -892,10 +892,10 @@ namespace CalreDex
                      || RevitSentry.Sds2HeaderParms == null
                      || jobSequence > RevitSentry.Sds2HeaderParms.m_sequence)
                     {
-                        xmlSequence = xmlJobSetup.FirstChild;
-                        if (xmlSequence != null)
+                        xmlTextNode = xmlJobSetup.FirstChild;
+                        if (xmlTextNode != null)
                             m_jobSetupStr = Encoding.UTF8.GetString(
-                                Convert.FromBase64String(xmlSequence.Value));
+                                Convert.FromBase64String(xmlTextNode.Value));
                     }
                 }
             }

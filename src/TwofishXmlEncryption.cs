@@ -81,26 +81,26 @@ namespace CalreDex
                         // Cipher Data / Timestamp
                         var timeElement = resultDoc.CreateElement("Timestamp");
                         // The round-trip "O" format keeps local time with its offset.
-                        var timeText = resultDoc.CreateTextNode(DateTime.Now.ToString("O"));
+                        var textNode = resultDoc.CreateTextNode(DateTime.Now.ToString("O"));
                         cipher_data_elem.AppendChild(timeElement);
-                        cipher_data_elem.LastChild.AppendChild(timeText);
+                        cipher_data_elem.LastChild.AppendChild(textNode);
 
                         // Cipher Data / Job
                         if (!string.IsNullOrEmpty(Job))
                         {
                             var jobElement = resultDoc.CreateElement("Job");
-                            timeText = resultDoc.CreateTextNode(Job);
+                            textNode = resultDoc.CreateTextNode(Job);
                             cipher_data_elem.AppendChild(jobElement);
-                            cipher_data_elem.LastChild.AppendChild(timeText);
+                            cipher_data_elem.LastChild.AppendChild(textNode);
                         }
 
                         // Cipher Data / ProjectName
                         if (!string.IsNullOrEmpty(projectName))
                         {
                             var projectNameElement = resultDoc.CreateElement("ProjectName");
-                            timeText = resultDoc.CreateTextNode(projectName);
+                            textNode = resultDoc.CreateTextNode(projectName);
                             cipher_data_elem.AppendChild(projectNameElement);
-                            cipher_data_elem.LastChild.AppendChild(timeText);
+                            cipher_data_elem.LastChild.AppendChild(textNode);
                         }
 
                         // Cipher Data / Cipher Value (the encrypted content)
