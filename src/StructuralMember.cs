@@ -73,16 +73,14 @@ namespace CalreDex
             buffer = member.Symbol.Name;
             for (int i = 0; i < buffer.Length; i++)
             {
-                char buff = buffer[i];
-                encoded = System.BitConverter.GetBytes(buff);
+                encoded = System.BitConverter.GetBytes(buffer[i]);
                 MD5.TransformBlock(encoded, 0, 2, encoded, 0);
             }
 
             buffer = member.Symbol.Family.Name;
             for (int i = 0; i < buffer.Length; i++)
             {
-                char buff = buffer[i];
-                encoded = System.BitConverter.GetBytes(buff);
+                encoded = System.BitConverter.GetBytes(buffer[i]);
                 MD5.TransformBlock(encoded, 0, 2, encoded, 0);
             }
 
@@ -90,16 +88,14 @@ namespace CalreDex
             buffer = (grade != null) ? grade.Name : String.Empty;
             for (int i = 0; i < buffer.Length; i++)
             {
-                char buff = buffer[i];
-                encoded = System.BitConverter.GetBytes(buff);
+                encoded = System.BitConverter.GetBytes(buffer[i]);
                 MD5.TransformBlock(encoded, 0, 2, encoded, 0);
             }
 
             buffer = GetMemberTypeName(member);
             for (int i = 0; i < buffer.Length; i++)
             {
-                char buff = buffer[i];
-                encoded = System.BitConverter.GetBytes(buff);
+                encoded = System.BitConverter.GetBytes(buffer[i]);
                 MD5.TransformBlock(encoded, 0, 2, encoded, 0);
             }
 
@@ -119,8 +115,7 @@ namespace CalreDex
                 {
                     for (int i = 0; i < buffer.Length; i++)
                     {
-                        char buff = buffer[i];
-                        encoded = System.BitConverter.GetBytes(buff);
+                        encoded = System.BitConverter.GetBytes(buffer[i]);
                         MD5.TransformBlock(encoded, 0, 2, encoded, 0);
                     }
                 }
@@ -134,8 +129,7 @@ namespace CalreDex
                 {
                     for (int i = 0; i < buffer.Length; i++)
                     {
-                        char buff = buffer[i];
-                        encoded = System.BitConverter.GetBytes(buff);
+                        encoded = System.BitConverter.GetBytes(buffer[i]);
                         MD5.TransformBlock(encoded, 0, 2, encoded, 0);
                     }
                 }
@@ -204,15 +198,13 @@ namespace CalreDex
 
             for (int i = 0; i < dataStr.Length; i++)
             {
-                char buff = dataStr[i];
-                Byte[] encoded = System.BitConverter.GetBytes(buff);
+                Byte[] encoded = System.BitConverter.GetBytes(dataStr[i]);
                 MD5.TransformBlock(encoded, 0, 2, encoded, 0);
             }
 
             // Two zero bytes are appended before finishing. Removing them would change every hash
             // produced from a string.
-            int zero = 0;
-            Byte[] final = System.BitConverter.GetBytes(zero);
+            Byte[] final = System.BitConverter.GetBytes(0);
             MD5.TransformFinalBlock(final, 0, 2);
 
             Byte[] hashData = MD5.Hash;
@@ -407,8 +399,7 @@ namespace CalreDex
                     depthVal = (dia != null) ? dia.AsDouble() : 0;
                     break;
                 default:
-                    string str = member.Symbol.Name;
-                    Match match = Regex.Match(str, @"\A\d?\D+(\d+)");
+                    Match match = Regex.Match(member.Symbol.Name, @"\A\d?\D+(\d+)");
                     if (match.Success &&
                         match.Groups.Count > 1 &&
                         !String.IsNullOrEmpty(match.Groups[1].Value))
