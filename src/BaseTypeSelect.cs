@@ -28,7 +28,7 @@ namespace CalreDex {
       internal BaseTypeSelect(Autodesk.Revit.ApplicationServices.Application app, ref List<BasenameFamily.FamilyBaseSet> fbs, bool needFiles) {
 	 m_fbs = fbs;
 	 m_needFiles = needFiles;
-	 m_fa = new List<FamilyRow>();
+	 m_familyRows = new List<FamilyRow>();
 	 InitializeComponent();
 	 SuspendLayout();
 	 BaseTypeTable.RowCount = 1;
@@ -82,32 +82,32 @@ namespace CalreDex {
       /// Rebuilds the material list for one row while keeping the current choice by name. With
       /// nothing chosen yet, the set's first base item is used, so baseArray must not be empty.
       /// </summary>
-      private void SetMtrlTypeEntries(FamilyRow fa, BasenameFamily.FamilyBaseSet bItem) {
-	 var baseItem = fa.BaseCombo.SelectedItem as BasenameFamily.BasenameItem;
+      private void SetMtrlTypeEntries(FamilyRow familyRow, BasenameFamily.FamilyBaseSet bItem) {
+	 var baseItem = familyRow.BaseCombo.SelectedItem as BasenameFamily.BasenameItem;
 	 // The unit choice is read before the list is cleared and written back whenever a matching
 	 // item is found.
-	 bool metric = (1 == fa.BaseUnitCombo.SelectedIndex);
+	 bool metric = (1 == familyRow.BaseUnitCombo.SelectedIndex);
 	 if (null == baseItem) {
 	    baseItem = bItem.baseArray[0].baseItem;
 	 }
-	 fa.BaseCombo.Items.Clear();
+	 familyRow.BaseCombo.Items.Clear();
 	 int index = 0;
 	 // Unchecked shows only the set's own items; checked shows every known base name.
 	 if (CheckState.Unchecked == ShowAllMtrlType.CheckState) {
 	    foreach (var item in bItem.baseArray) {
-	       fa.BaseCombo.Items.Add(item.baseItem);
+	       familyRow.BaseCombo.Items.Add(item.baseItem);
 	       if (item.baseItem.Name == baseItem.Name) {
-		  fa.BaseCombo.SelectedIndex = index;
-		  fa.BaseUnitCombo.SelectedIndex = metric ? 1 : 0;
+		  familyRow.BaseCombo.SelectedIndex = index;
+		  familyRow.BaseUnitCombo.SelectedIndex = metric ? 1 : 0;
 	       }
 	       index++;
 	    }
 	 } else {
 	    foreach (var item in BasenameFamily.s_BasenameSet) {
-	       fa.BaseCombo.Items.Add(item);
+	       familyRow.BaseCombo.Items.Add(item);
 	       if (item.Name == baseItem.Name) {
-		  fa.BaseCombo.SelectedIndex = index;
-		  fa.BaseUnitCombo.SelectedIndex = metric ? 1 : 0;
+		  familyRow.BaseCombo.SelectedIndex = index;
+		  familyRow.BaseUnitCombo.SelectedIndex = metric ? 1 : 0;
 	       }
 	       index++;
 	    }
@@ -119,27 +119,27 @@ namespace CalreDex {
       /// </summary>
       private void AddRow(BasenameFamily.FamilyBaseSet bItem) {
 	 var row = BaseTypeTable.RowCount;
-	 FamilyRow fa = new FamilyRow();
-	 fa.BaseLabel.Text = bItem.familyName;
-	 BaseTypeTable.Controls.Add(fa.BaseLabel, 0, row);
+	 FamilyRow familyRow = new FamilyRow();
+	 familyRow.BaseLabel.Text = bItem.familyName;
+	 BaseTypeTable.Controls.Add(familyRow.BaseLabel, 0, row);
 	 // The starting unit comes from the first base item, so baseArray must hold at least one
 	 // entry.
 	 var metric = bItem.baseArray[0].baseItem.Metric;
-	 fa.BaseUnitCombo.Items.Add(RevitRoundtrip.Imperial);
-	 fa.BaseUnitCombo.Items.Add(RevitRoundtrip.Metric);
-	 fa.BaseUnitCombo.SelectedIndex = metric ? 1 : 0;
-	 BaseTypeTable.Controls.Add(fa.BaseUnitCombo, 2, row);
+	 familyRow.BaseUnitCombo.Items.Add(RevitRoundtrip.Imperial);
+	 familyRow.BaseUnitCombo.Items.Add(RevitRoundtrip.Metric);
+	 familyRow.BaseUnitCombo.SelectedIndex = metric ? 1 : 0;
+	 BaseTypeTable.Controls.Add(familyRow.BaseUnitCombo, 2, row);
 	 // BasenameFamily.FamilyBaseSet bItem is passed by reference
-	 SetMtrlTypeEntries(fa, bItem);
-	 BaseTypeTable.Controls.Add(fa.BaseCombo, 1, row);
+	 SetMtrlTypeEntries(familyRow, bItem);
+	 BaseTypeTable.Controls.Add(familyRow.BaseCombo, 1, row);
 	 if (m_needFiles) {
-	    BaseTypeTable.Controls.Add(fa.BaseButton, 3, row);
+	    BaseTypeTable.Controls.Add(familyRow.BaseButton, 3, row);
 	    // The location button is only active for families whose file is still unknown.
-	    fa.BaseButton.Enabled = string.IsNullOrEmpty(bItem.familyFilename);
-	    fa.BaseButton.Click += BaseTypeTable_ButtonClick;
-	    fa.BaseButton.Tag = bItem;
+	    familyRow.BaseButton.Enabled = string.IsNullOrEmpty(bItem.familyFilename);
+	    familyRow.BaseButton.Click += BaseTypeTable_ButtonClick;
+	    familyRow.BaseButton.Tag = bItem;
 	 }
-	 m_fa.Add(fa);
+	 m_familyRows.Add(familyRow);
 	 BaseTypeTable.RowCount = row + 1;
       }
       /// <summary>
@@ -147,27 +147,27 @@ namespace CalreDex {
       /// offset as padding. The file column is measured but left at its own size.
       /// </summary>
       private void ResizeTableColumns() {
-	 if (0 == m_fa.Count) {
+	 if (0 == m_familyRows.Count) {
 	    return;
 	 }
 	 SizeF szBF = new SizeF();
 	 SizeF szBU = new SizeF();
 	 SizeF szBL = new SizeF();
 	 SizeF szCB = new SizeF();
-	 foreach (FamilyRow fa in m_fa) {
-	    using (Graphics graphics = fa.BaseLabel.CreateGraphics()) {
+	 foreach (FamilyRow familyRow in m_familyRows) {
+	    using (Graphics graphics = familyRow.BaseLabel.CreateGraphics()) {
 	       graphics.PageUnit = GraphicsUnit.Pixel;
-	       SizeF sizeX = graphics.MeasureString(fa.BaseLabel.Text, fa.BaseLabel.Font);
+	       SizeF sizeX = graphics.MeasureString(familyRow.BaseLabel.Text, familyRow.BaseLabel.Font);
 	       if (szBL.Width < sizeX.Width) {
 		  szBL.Width = sizeX.Width;
 	       }
 	    }
-	    using (Graphics graphics = fa.BaseCombo.CreateGraphics()) {
+	    using (Graphics graphics = familyRow.BaseCombo.CreateGraphics()) {
 	       graphics.PageUnit = GraphicsUnit.Pixel;
-	       foreach (Object item in fa.BaseCombo.Items) {
+	       foreach (Object item in familyRow.BaseCombo.Items) {
 		  var bItem = item as BasenameFamily.BasenameItem;
 		  if (null != bItem) {
-		     SizeF sizeX = graphics.MeasureString(bItem.ToString(), fa.BaseCombo.Font);
+		     SizeF sizeX = graphics.MeasureString(bItem.ToString(), familyRow.BaseCombo.Font);
 		     if (szCB.Width < sizeX.Width) {
 			szCB.Width = sizeX.Width;
 		     }
@@ -176,26 +176,26 @@ namespace CalreDex {
 	    }
 	    // The unit texts are the same on every row, so they are measured only once.
 	    if (szBU.IsEmpty) {
-	       using (Graphics graphics = fa.BaseUnitCombo.CreateGraphics()) {
+	       using (Graphics graphics = familyRow.BaseUnitCombo.CreateGraphics()) {
 		  graphics.PageUnit = GraphicsUnit.Pixel;
-		  SizeF sizeX = graphics.MeasureString(RevitRoundtrip.Units, fa.BaseUnitCombo.Font);
+		  SizeF sizeX = graphics.MeasureString(RevitRoundtrip.Units, familyRow.BaseUnitCombo.Font);
 		  if (szBU.Width < sizeX.Width) {
 		     szBU.Width = sizeX.Width;
 		  }
-		  sizeX = graphics.MeasureString(RevitRoundtrip.Imperial, fa.BaseUnitCombo.Font);
+		  sizeX = graphics.MeasureString(RevitRoundtrip.Imperial, familyRow.BaseUnitCombo.Font);
 		  if (szBU.Width < sizeX.Width) {
 		     szBU.Width = sizeX.Width;
 		  }
-		  sizeX = graphics.MeasureString(RevitRoundtrip.Metric, fa.BaseUnitCombo.Font);
+		  sizeX = graphics.MeasureString(RevitRoundtrip.Metric, familyRow.BaseUnitCombo.Font);
 		  if (szBU.Width < sizeX.Width) {
 		     szBU.Width = sizeX.Width;
 		  }
 	       }
 	    }
 	    if (m_needFiles && szBF.IsEmpty) {
-	       using (Graphics graphics = fa.BaseButton.CreateGraphics()) {
+	       using (Graphics graphics = familyRow.BaseButton.CreateGraphics()) {
 		  graphics.PageUnit = GraphicsUnit.Pixel;
-		  szBF = graphics.MeasureString(RevitRoundtrip.FamilyLocation_, fa.BaseButton.Font);
+		  szBF = graphics.MeasureString(RevitRoundtrip.FamilyLocation_, familyRow.BaseButton.Font);
 	       }
 	    }
 	 }
@@ -227,14 +227,14 @@ namespace CalreDex {
 	       // After one file is picked, every row whose family file sits in that same folder is
 	       // filled in and its button disabled. For example, picking a file in a folder that also
 	       // holds the family file for another row fills both rows.
-	       foreach (FamilyRow fa in m_fa) {
-		  var fb = fa.BaseButton.Tag as BasenameFamily.FamilyBaseSet;
+	       foreach (FamilyRow familyRow in m_familyRows) {
+		  var fb = familyRow.BaseButton.Tag as BasenameFamily.FamilyBaseSet;
 		  if (null != fb) {
 		     var fp = System.IO.Path.Combine(dir, fb.familyName);
 		     fp = System.IO.Path.ChangeExtension(fp, "rfa");
 		     if (System.IO.File.Exists(fp)) {
 			fb.familyFilename = fp;
-			fa.BaseButton.Enabled = false;
+			familyRow.BaseButton.Enabled = false;
 		     }
 		  }
 	       }
@@ -248,12 +248,12 @@ namespace CalreDex {
 	 if (DialogResult.OK == DialogResult) {
 	    int index = 0;
 	    foreach (var item in m_fbs) {
-	       var baseItem = m_fa[index].BaseCombo.SelectedItem as BasenameFamily.BasenameItem;
+	       var baseItem = m_familyRows[index].BaseCombo.SelectedItem as BasenameFamily.BasenameItem;
 	       if (null != baseItem) {
 		  // The column flag is read before Clear, since the cleared list can no longer supply it.
 		  bool columnBased = 0 < item.baseArray.Count && item.baseArray[0].Column;
 		  item.baseArray.Clear();
-		  var localItem = new BasenameFamily.BasenameItem(baseItem.Name, baseItem.i18nName, (1 == m_fa[index].BaseUnitCombo.SelectedIndex));
+		  var localItem = new BasenameFamily.BasenameItem(baseItem.Name, baseItem.i18nName, (1 == m_familyRows[index].BaseUnitCombo.SelectedIndex));
 		  item.baseArray.Add(new BasenameFamily.BaseItem(localItem, string.Empty, columnBased));
 	       }
 	       index++;
@@ -398,9 +398,9 @@ namespace CalreDex {
 	 BaseTypeTable.SuspendLayout();
 	 int index = 0;
 	 foreach (var item in m_fbs) {
-	    // m_fa and m_fbs are walked by the same index, so both lists must stay the same length and
-	    // in the same order.
-	    SetMtrlTypeEntries(m_fa[index], item);
+	    // m_familyRows and m_fbs are walked by the same index, so both lists must stay the same
+	    // length and in the same order.
+	    SetMtrlTypeEntries(m_familyRows[index], item);
 	    index++;
 	 }
 	 ResizeTableColumns();
@@ -517,7 +517,7 @@ namespace CalreDex {
 	 }
       }
 
-      private List<FamilyRow> m_fa;
+      private List<FamilyRow> m_familyRows;
 
       private Label FamilyNameLabel;
       private Label MtrlTypeLabel;
